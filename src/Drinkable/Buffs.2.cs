@@ -12,6 +12,46 @@ using UnityEngine;
 
 namespace Drinkable
 {
+    // Every status effect; the names are seen at run time (icon names, status ids, default titles).
+    public enum BuffKind
+    {
+        Adapted,
+        Adrenaline,
+        BigBurp,
+        Brawn,
+        CheeseSense,
+        Chill,
+        ColdOne,
+        CrewSense,
+        DangerSense,
+        Dehydration,
+        Drunk,
+        Endurance,
+        Equilibrium,
+        Equivalence,
+        Exquisite,
+        FizzJump,
+        HotStuff,
+        Hydration,
+        Hyponatremia,
+        LockedIn,
+        Lucky,
+        Party,
+        SecondWind,
+        SharpSight,
+        Silent,
+        Spring,
+        Staggering,
+        SugarCrash,
+        SugarMend,
+        SugarRush,
+        Swift,
+        Tipsy,
+        WebRush,
+        WellMakeIt,
+        Wobbly,
+    }
+
     // One active buff.
     //
     // `end` and `length` are the clock: `end` is when it runs out, `length` how long it was given for.

@@ -370,7 +370,7 @@ internal static class Compass
         m.dist.text = (label != null ? label + " " : "") + Mathf.RoundToInt(to.magnitude) + "m";
 
         // Under the icon, or above it when the compass is at the top.
-        float drop = 13f * (atTop ? -1f : 1f);
+        float drop = 13f * (atTop ? 1f : -1f);
         m.dist.rectTransform.anchoredPosition = new Vector2(0f, drop);
 
         // An arrow beside the distance when the target is clearly above or

@@ -12,6 +12,33 @@ using UnityEngine;
 namespace Drinkable;
 
 /// <summary>
+/// Which drink a bottle is.
+/// </summary>
+public enum DrinkId
+{
+    RedSoda,   // the game's red soda
+    Alt,
+    Generic,
+    Web,
+    Jim,
+    Sakura,
+    Morv,
+    Cheese,
+    Harvest,
+    Vanilla,
+    Hush,
+    Beer,
+    Belch,
+    Rocket,
+    Lucky,
+    Hunch,
+    Buddy,
+    Focus,
+    Party,
+    Pepper,
+}
+
+/// <summary>
 /// Where each drink comes from.
 /// </summary>
 public class DrinkDef

@@ -82,11 +82,11 @@ internal static class Drinking
         }
 
         // A buff that lasts only while drinking.
-        BuffKind during = d.def.id == DrinkId.Harvest ? BuffKind.Equilibrium
+        BuffKind during = d.def.id == DrinkId.Harvest ? BuffKind.Dehydration
             : d.def.id == DrinkId.Beer ? BuffKind.ColdOne
-            : BuffKind.Silent;
-        // Harvest gives Equilibrium and Beer gives ColdOne for the length of the drink; every
-        // other drink gives Silent. The buff is removed after the loop whether or not the drink
+            : BuffKind.Hydration;
+        // Harvest gives Dehydration and Beer gives ColdOne for the length of the drink; every
+        // other drink gives Hydration. The buff is removed after the loop whether or not the drink
         // finished.
         Buffs.Add(during, time);
 

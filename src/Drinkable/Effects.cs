@@ -50,7 +50,7 @@ internal static class Effects
                 }
                 else
                 {
-                    BuffKind[] good = { BuffKind.Exquisite, BuffKind.Adrenaline, BuffKind.SecondWind, BuffKind.Endurance };
+                    BuffKind[] good = { BuffKind.Swift, BuffKind.Spring, BuffKind.SecondWind, BuffKind.Endurance };
                     // The part of the roll above the cure chance is spread across the four buffs.
                     // With a cure chance of 0.1 and a roll of 0.55, (0.55 - 0.1) / 0.9 * 4 = 2,
                     // which picks SecondWind. The 0.0001 floor avoids dividing by zero when the

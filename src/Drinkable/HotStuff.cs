@@ -195,7 +195,7 @@ internal static class HotStuff
         {
             // The local player is skipped, so only others' steam is drawn here.
             if (p == null || p == me || !p.isPlayerControlled || p.isPlayerDead) continue;
-            if (!Flags.Has(p, Flags.Steamy)) continue;
+            if (!Flags.Has(p, Flags.Hot)) continue;
             if (nextPuff.TryGetValue(p.playerClientId, out float next) && Time.time < next) continue;
             // A random 2.2–3.6 s gap per player keeps the puffs of several players from falling
             // into step.

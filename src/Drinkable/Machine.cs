@@ -101,7 +101,7 @@ namespace Drinkable {
         /// above All, or All would hold nulls.
         /// </summary>
         internal static readonly MachineKind Soda = new MachineKind(1, "Soda Machine", "SodaMachine", ""
-            , "Quillon.Drinkable.Machine"
+            , Plugin.GUID + ".Machine"
             , "A Company-approved soda machine for your ship.\n\n"
               + "Every crew member can get one free drink from it each day. Which drink you get is random: the pricier the drink, the rarer it is.\n\n"
             , "#b5432b"

@@ -13,7 +13,7 @@ namespace Drinkable
     static class Migration
     {
         // from the period when the mod was still DrinkableSoda
-        const string OldGuid = "Corvel.DrinkableSoda";
+        const string OldGuid = "Verrow.DrinkableSoda";
 
         // keys renamed within their old section
         static readonly Dictionary<string, string> RenamedKeys = new Dictionary<string, string> {
@@ -189,7 +189,7 @@ namespace Drinkable
         {
             try
             {
-                var stampPath = System.IO.Path.Combine(Paths.ConfigPath, Plugin.Guid + ".defaults");
+                var stampPath = System.IO.Path.Combine(Paths.ConfigPath, Plugin.GUID + ".defaults");
                 var moved = new HashSet<string>(System.IO.File.Exists(stampPath) ? System.IO.File.ReadAllLines(stampPath) : new string[0]);
                 var done = new HashSet<string>();
 
@@ -253,7 +253,7 @@ namespace Drinkable
         static void Move<T>(string name, string file)
         {
             var oldKey = OldGuid + "." + name;
-            var newKey = Plugin.Guid + "." + name;
+            var newKey = Plugin.GUID + "." + name;
             if (!ES3.KeyExists(oldKey, file)) return;
             if (!ES3.KeyExists(newKey, file)) ES3.Save(newKey, ES3.Load<T>(oldKey, file), file);
             ES3.DeleteKey(oldKey, file);

@@ -23,11 +23,11 @@ namespace Drinkable
         {
             if (p == null) return false;
             // A deadline still ahead wins. After it runs out, the local player counts while Tipsy
-            // or Drunk, and another player only through the JustBurped flag.
+            // or Drunk, and another player through its Tipsy and Drunk flags.
             if (bugsCalmUntil.TryGetValue(p.playerClientId, out float until) && Time.time < until) return true;
             // Our own buffs are known here; another player's come from the synced flag.
             if (NewDrinks.IsLocal(p)) return Buffs.Has(BuffKind.Tipsy) || Buffs.Has(BuffKind.Drunk);
-            return Flags.Has(p, OurEffect.JustBurped);
+            return Flags.Has(p, Flags.Tipsy | Flags.Drunk);
         }
 
         internal static void Burped(PlayerControllerB p, float range, float seconds)

@@ -160,7 +160,7 @@ internal static class Party
             if (p == null || !p.isPlayerControlled || p.isPlayerDead)
                 continue;
             // The local player counts while hosting; others count by their blob-friend flag.
-            bool inParty = NewDrinks.IsLocal(p) ? IsHost : Flags.Has(p, Flags.BlobFriend);
+            bool inParty = NewDrinks.IsLocal(p) ? IsHost : Flags.Has(p, Flags.PartyHost);
             if (!inParty)
                 continue;
             // Only partying players within 12 units can affect this blob.

@@ -25,17 +25,17 @@ namespace DrinkableSoda
         private const string ItemMsg = "Corvid.DrinkableSoda.MachineItem";
         private const string ClaimsMsg = "Corvid.DrinkableSoda.MachineClaims";
         private const string ClaimReqMsg = "Corvid.DrinkableSoda.MachineClaimReq";
-        private const string SaveKey = "Corvid.DrinkableSoda.MachineClaims";
+        private const string SaveKey = "Verrow.DrinkableSoda.MachineClaims";
         private static NetworkManager registeredOn;
         private static string claimsFile;
 
         // How many of each drink are left in this day's batch is saved under its own key, so a save
         // written before this existed just rolls a fresh batch.
-        private const string StockKey = "Corvid.DrinkableSoda.MachineStock";
+        private const string StockKey = "Verrow.DrinkableSoda.MachineStock";
         private static bool stockReady;
 
         // The machine that's auto-placed onto a save is marked under this key, with a format version.
-        private const string PlacedKey = "Corvid.DrinkableSoda.MachinePlaced";
+        private const string PlacedKey = "Verrow.DrinkableSoda.MachinePlaced";
         private const int PlacedVersion = 2;
         private static Terminal term;
 

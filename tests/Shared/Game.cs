@@ -1,0 +1,45 @@
+// Test helper: starts the plugin once per test process through the host's loader, opens lobbies
+// and acts as the game would. Tests in a process share the plugin's static state, so they run
+// one at a time.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Drinkable.Tests
+{
+    public static class Game
+    {
+        private static readonly object gate = new object();
+        public static string Run { get; private set; }
+
+        // Loads the plugin (and the named optional mods) once for this process.
+        public static void Start(params string[] mods)
+        {
+            lock (gate)
+            {
+                if (Run != null) return;
+                Run = Path.Combine(Path.GetTempPath(), "drinkable-tests-" + System.Guid.NewGuid().ToString("N"));
+                Host.Loader.Start(Run, mods);
+            }
+        }
+
+        // A fresh lobby as host with the plugin loaded; a frame passes so Starts run.
+        public static void NewLobby(int players = 2)
+        {
+            Start(Mods);
+            Lobby.Open(players);
+            Engine.Frame();
+        }
+
+        // The optional mods this test project loads (set by the project's own helper).
+        public static string[] Mods = new string[0];
+
+        public static IEnumerable<LogLine> Errors =>
+            BepInEx.Logging.Logger.Messages.Where(l => l.Level == LogLevel.Error || l.Level == LogLevel.Fatal);
+    }
+}
