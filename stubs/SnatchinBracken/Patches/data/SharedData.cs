@@ -9,7 +9,7 @@ namespace SnatchinBracken.Patches.data {
         public Dictionary<FlowermanAI, PlayerControllerB> BindedDrags { get; } = new Dictionary<FlowermanAI, PlayerControllerB>();
 
         /// <summary>When each drag began (Time.time).</summary>
-        public Dictionary<FlowermanAI, float> DragStarted { get; } = new Dictionary<FlowermanAI, float>();
+        internal Dictionary<FlowermanAI, float> DragStarted { get; } = new Dictionary<FlowermanAI, float>();
 
         /// <summary>Seconds a drag lasts before the Bracken kills.</summary>
         public float DragTime = 10f;
