@@ -140,7 +140,9 @@ public static class Lobby
         terminalGo.SetActive(true);
         terminalGo.GetComponent<NetworkObject>().Spawn();
 
-        // Every object's Start (StartOfRound loads the ship from the save here).
+        // Every object's Start (StartOfRound loads the ship from the save here), then the Start of
+        // what that made.
+        Engine.Frame(0f);
         Engine.Frame(0f);
         gnm.gameHasStarted = true;
         return round;
