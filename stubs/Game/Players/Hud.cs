@@ -1,8 +1,10 @@
 // Stand-in for the game's HUD (control tips, tip panel, compass, scan elements, health overlay,
 // screen shake), the player settings, the quick menu and the sound manager (voice pitches).
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 public enum ScreenShakeType
@@ -62,6 +64,12 @@ public class HUDManager : MonoBehaviour
 
     void Update()
     {
+        playerPingingScan -= Time.deltaTime;
+        if (scanWaveRadius > 0f)
+        {
+            scanWaveRadius += scanWaveSpeed * Time.deltaTime;
+            if (scanWaveRadius >= scanWaveMaxRadius) scanWaveRadius = 0f;
+        }
         foreach (HUDElement e in HUDElements)
             if (e != null && e.canvasGroup != null)
                 e.canvasGroup.alpha = Mathf.Lerp(e.canvasGroup.alpha, e.targetAlpha, 10f * Time.deltaTime);
@@ -114,6 +122,53 @@ public class HUDManager : MonoBehaviour
     {
         if (selfRedCanvasGroup != null) selfRedCanvasGroup.alpha = Mathf.Clamp01((100 - health) / 100f);
         if (hurtPlayer && health > 0 && playerScreenShakeAnimator != null) playerScreenShakeAnimator.SetTrigger("HitPlayer");
+    }
+
+    // ---- the scanner: the nodes a scan finds, and the bright wave it sends over the walls ----
+    public readonly List<ScanNodeProperties> scannedNodes = new List<ScanNodeProperties>();
+    public float playerPingingScan;
+    public float scanWaveSpeed = 60f;
+    public float scanWaveReach = 30f;
+    public float scanWaveRadius;     // the running wave, 0 when there is none
+    public float scanWaveMaxRadius;  // how far the running wave goes
+
+    public void PingScan_performed(InputAction.CallbackContext context)
+    {
+        PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (me == null || me.isPlayerDead || playerPingingScan > 0f) return;
+        playerPingingScan = 0.3f;
+        AssignNewNodes(me);
+        scanWaveRadius = 0.01f;
+        scanWaveMaxRadius = scanWaveReach;
+        if (UIAudio != null && scanSFX != null) UIAudio.PlayOneShot(scanSFX);
+    }
+
+    public void AssignNewNodes(PlayerControllerB playerScript)
+    {
+        scannedNodes.Clear();
+        foreach (ScanNodeProperties node in FindObjectsOfType<ScanNodeProperties>())
+            if (MeetsScanNodeRequirements(node, playerScript)) scannedNodes.Add(node);
+    }
+
+    // Within the node's range of the player's eyes and, where it needs it, in sight.
+    public bool MeetsScanNodeRequirements(ScanNodeProperties node, PlayerControllerB playerScript)
+    {
+        Vector3 eye = playerScript.gameplayCamera.transform.position;
+        float d = Vector3.Distance(eye, node.transform.position);
+        if (d > node.maxRange || d < node.minRange) return false;
+        return !node.requiresLineOfSight || !Physics.Linecast(eye, node.transform.position,
+            StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+    }
+
+    // ---- hold-to-use: fills while held; true once it has been held long enough ----
+    public float holdFillAmount;
+
+    public bool HoldInteractionFill(float timeToHold, float speedMultiplier = 1f)
+    {
+        holdFillAmount += Time.deltaTime * speedMultiplier;
+        if (holdFillAmount < timeToHold) return false;
+        holdFillAmount = 0f;
+        return true;
     }
 
     public void ShakeCamera(ScreenShakeType shakeType)

@@ -278,7 +278,14 @@ public static class Lobby
             var use = new InputAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton");
             use.performed += p.ActivateItem_performed;
             use.Enable();
-            DisableOnDestroy.Add(go, jump, use);
+            var interact = new InputAction("Interact", InputActionType.Button, "<Keyboard>/e");
+            interact.performed += p.Interact_performed;
+            interact.canceled += p.Interact_canceled;
+            interact.Enable();
+            var scan = new InputAction("PingScan", InputActionType.Button, "<Mouse>/rightButton");
+            scan.performed += hud.PingScan_performed;
+            scan.Enable();
+            DisableOnDestroy.Add(go, jump, use, interact, scan);
         }
         return p;
     }

@@ -178,6 +178,18 @@ namespace GameNetcodeStuff
                 }
             }
 
+            // Holding the interact key on a hold trigger fills it until it is used.
+            if (isHoldingInteract)
+            {
+                SetHoverTipAndCurrentInteractTrigger();
+                if (hoveringOverTrigger == null || !hoveringOverTrigger.holdInteraction) isHoldingInteract = false;
+                else if (HUDManager.Instance.HoldInteractionFill(hoveringOverTrigger.timeToHold, hoveringOverTrigger.timeToHoldSpeedMultiplier))
+                {
+                    isHoldingInteract = false;
+                    hoveringOverTrigger.Interact(transform);
+                }
+            }
+
             SetPlayerSanityLevel();
         }
 
@@ -382,6 +394,58 @@ namespace GameNetcodeStuff
             playingQuickSpecialAnimation = true;
             yield return new WaitForSeconds(animTime);
             playingQuickSpecialAnimation = false;
+        }
+
+        // ---- interacting with what the player looks at ----
+        public InteractTrigger hoveringOverTrigger;
+        public bool isHoldingInteract;
+        public float grabDistance = 3f;
+        public float grabObjectAnimationTime = 0.4f;
+        public bool isGrabbingObjectAnimation;
+
+        public void Interact_performed(InputAction.CallbackContext context)
+        {
+            if (!IsOwner || !isPlayerControlled || isPlayerDead || isTypingChat || inTerminalMenu) return;
+            SetHoverTipAndCurrentInteractTrigger();
+            if (hoveringOverTrigger == null) BeginGrabObject();
+            else if (hoveringOverTrigger.holdInteraction) isHoldingInteract = true;
+            else hoveringOverTrigger.Interact(transform);
+        }
+
+        public void Interact_canceled(InputAction.CallbackContext context)
+        {
+            isHoldingInteract = false;
+            if (HUDManager.Instance != null) HUDManager.Instance.holdFillAmount = 0f;
+        }
+
+        RaycastHit? LookedAt()
+        {
+            int mask = LayerMask.GetMask("Props", "InteractableObject", "Room");
+            var ray = new Ray(gameplayCamera.transform.position, gameplayCamera.transform.forward);
+            return Physics.Raycast(ray.origin, ray.direction, out RaycastHit hit, grabDistance, mask, QueryTriggerInteraction.Collide) ? hit : null;
+        }
+
+        public void SetHoverTipAndCurrentInteractTrigger()
+        {
+            RaycastHit? hit = LookedAt();
+            hoveringOverTrigger = hit.HasValue ? hit.Value.collider.GetComponent<InteractTrigger>() : null;
+        }
+
+        // Reaches for the item looked at; it is in hand once the grab animation has played.
+        public void BeginGrabObject()
+        {
+            RaycastHit? hit = LookedAt();
+            GrabbableObject item = hit.HasValue ? hit.Value.collider.GetComponent<GrabbableObject>() : null;
+            if (isGrabbingObjectAnimation || item == null || !item.grabbable || item.isHeld) return;
+            isGrabbingObjectAnimation = true;
+            StartCoroutine(GrabObject(item, grabObjectAnimationTime));
+        }
+
+        IEnumerator GrabObject(GrabbableObject item, float animationTime)
+        {
+            yield return new WaitForSeconds(animationTime);
+            isGrabbingObjectAnimation = false;
+            Hold(item);
         }
 
         // ---- items ----

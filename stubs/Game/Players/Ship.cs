@@ -138,6 +138,8 @@ public class InteractTrigger : MonoBehaviour
     public bool oneHandedItemAllowed = true;
     public bool twoHandedItemAllowed;
     public bool holdInteraction;
+    public float timeToHold = 0.5f;
+    public float timeToHoldSpeedMultiplier = 1f;
     public bool interactCooldown = true;
     public float cooldownTime = 1f;
     public bool disableTriggerMesh = true;

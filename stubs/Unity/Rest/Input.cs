@@ -76,11 +76,11 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        internal void Raise()
+        internal void Raise(bool down = true, bool up = true)
         {
-            started?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Started });
-            performed?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Performed });
-            canceled?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Canceled });
+            if (down) started?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Started });
+            if (down) performed?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Performed });
+            if (up) canceled?.Invoke(new CallbackContext { action = this, phase = InputActionPhase.Canceled });
         }
 
         // "<Keyboard>/r" shows as "R", "<Mouse>/middleButton" as "Middle Button".
@@ -106,10 +106,16 @@ namespace UnityEngine.InputSystem
         internal static readonly List<InputAction> enabledActions = new List<InputAction>();
 
         // Stand-in: presses and releases a control, e.g. "<Keyboard>/r", on every enabled action bound to it.
-        public static void Press(string controlPath)
+        public static void Press(string controlPath) => Raise(controlPath, true, true);
+
+        // Stand-in: holds a control down until Release lets it go.
+        public static void Hold(string controlPath) => Raise(controlPath, true, false);
+        public static void Release(string controlPath) => Raise(controlPath, false, true);
+
+        static void Raise(string controlPath, bool down, bool up)
         {
             foreach (var a in enabledActions.ToArray())
-                if (a.enabled && a.IsBoundTo(controlPath)) a.Raise();
+                if (a.enabled && a.IsBoundTo(controlPath)) a.Raise(down, up);
         }
     }
 }
