@@ -29,9 +29,10 @@ internal static class Buddies
         if (crew == null || me.isPlayerDead || C == null)
         {
             // Removing both buffs here keeps them from outliving CrewSense or carrying over after
-            // death.
+            // death; the heal clock is pushed here too, as it is outside Chill below.
             Buffs.Remove(BuffKind.Chill);
             Buffs.Remove(BuffKind.WellMakeIt);
+            if (C != null) nextHeal = Time.time + Mathf.Max(0.5f, C.ChillHealEvery.Value);
             return;
         }
 

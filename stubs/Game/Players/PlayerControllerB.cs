@@ -242,6 +242,19 @@ namespace GameNetcodeStuff
             int deathAnimation = 0, Vector3 positionOffset = default)
         {
             if (!IsOwner || isPlayerDead || !AllowPlayerDeath()) return;
+            Die(spawnBody, causeOfDeath, positionOffset);
+            if (HUDManager.Instance != null) HUDManager.Instance.UpdateHealthUI(0, false);
+        }
+
+        // The owner's death as the other machines learn of it.
+        public void KillPlayerClientRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            if (IsOwner || isPlayerDead || playerId != (int)playerClientId) return;
+            Die(spawnBody, (CauseOfDeath)causeOfDeath, positionOffset);
+        }
+
+        void Die(bool spawnBody, CauseOfDeath causeOfDeath, Vector3 positionOffset)
+        {
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
@@ -258,6 +271,16 @@ namespace GameNetcodeStuff
                 deadBody.playerObjectId = (int)playerClientId;
                 deadBody.causeOfDeath = causeOfDeath;
                 deadBody.isInShip = isInHangarShipRoom;
+                // The body can be carried like a two-handed item.
+                body.AddComponent<NetworkObject>();
+                var grab = body.AddComponent<RagdollGrabbableObject>();
+                grab.itemProperties = ScriptableObject.CreateInstance<Item>();
+                grab.itemProperties.itemName = "Body";
+                grab.itemProperties.twoHanded = true;
+                grab.ragdoll = deadBody;
+                grab.bodyID = (int)playerClientId;
+                deadBody.grabBodyObject = grab;
+                if (IsServer) grab.NetworkObject.Spawn();
             }
             StartOfRound round = StartOfRound.Instance;
             if (round != null)
@@ -265,7 +288,6 @@ namespace GameNetcodeStuff
                 round.livingPlayers = Mathf.Max(0, round.livingPlayers - 1);
                 if (round.livingPlayers == 0) round.allPlayersDead = true;
             }
-            if (HUDManager.Instance != null) HUDManager.Instance.UpdateHealthUI(0, false);
         }
 
         // True when the player stands where quicksand can take him.
