@@ -73,12 +73,13 @@ public class HUDManager : MonoBehaviour
         foreach (HUDElement e in HUDElements)
             if (e != null && e.canvasGroup != null)
                 e.canvasGroup.alpha = Mathf.Lerp(e.canvasGroup.alpha, e.targetAlpha, 10f * Time.deltaTime);
-        // The compass strip turns with the local player.
+        // The compass strip turns with the local player: the way he faces sits at its middle
+        // (north is at 0.2245 across the strip's texture).
         PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (compassImage != null && me != null)
         {
             Rect uv = compassImage.uvRect;
-            compassImage.uvRect = new Rect(me.transform.eulerAngles.y / 360f, uv.y, uv.width, uv.height);
+            compassImage.uvRect = new Rect(me.transform.eulerAngles.y / 360f + 0.2245f - 0.5f, uv.y, uv.width, uv.height);
         }
     }
 
