@@ -24,6 +24,8 @@ namespace Drinkable.Tests
             {
                 if (Run != null) return;
                 Run = Path.Combine(Path.GetTempPath(), "drinkable-tests-" + System.Guid.NewGuid().ToString("N"));
+                BepInEx.Paths.SetRoot(Run);
+                BeforeStart?.Invoke(BepInEx.Paths.ConfigPath);
                 Host.Loader.Start(Run, mods);
             }
         }
@@ -35,6 +37,9 @@ namespace Drinkable.Tests
             Lobby.Open(players);
             Engine.Frame();
         }
+
+        // Runs before the loader with the settings folder, to leave files there as a player's game would have.
+        public static System.Action<string> BeforeStart;
 
         // The optional mods this test project loads (set by the project's own helper).
         public static string[] Mods = new string[0];
