@@ -87,14 +87,15 @@ namespace Drinkable
                     float depth = float.MaxValue;
                     // Rays start at the left edge, middle and right edge, each at two heights,
                     // giving six rays of up to 6 m. The nearest hit wins, so a wall that juts in
-                    // at one edge still limits the depth.
+                    // at one edge still limits the depth. Another machine's body (on the Room
+                    // layer too) is no wall to stand against: it leaves no room at this spot.
                     foreach (float side in new[] { -size.x * 0.5f, 0f, size.x * 0.5f })
                     {
                         foreach (float above in new[] { -0.5f, 0.6f })
                         {
                             if (Physics.Raycast(knee + along * side + Vector3.up * above, out_, out RaycastHit hit, 6f, WallMask, QueryTriggerInteraction.Ignore))
                             {
-                                depth = Mathf.Min(depth, hit.distance);
+                                depth = Mathf.Min(depth, hit.collider.GetComponentInParent<VendingMachine>() != null ? 0f : hit.distance);
                             }
                         }
                     }
