@@ -74,6 +74,8 @@ namespace GameNetcodeStuff
         public bool takingFallDamage = true;
         private bool isJumping;
         private float jumpTime;
+        // The jump asked for by input; Update gives the push with the jump force of that frame.
+        private bool jumpQueued;
         private bool wasGrounded = true;
         private float stepDistance;
         // Stand-in: the walking input (x sideways, y forward), as the move action would give it.
@@ -131,7 +133,13 @@ namespace GameNetcodeStuff
                 isInHangarShipRoom = StartOfRound.Inside(round.shipInnerRoomBounds, transform.position);
                 isInElevator = StartOfRound.Inside(round.shipBounds, transform.position);
             }
-            if (isJumping && Time.time - jumpTime >= 0.1f) isJumping = false;
+            if (jumpQueued)
+            {
+                jumpQueued = false;
+                fallValue = jumpForce;
+                fallValueUncapped = jumpForce;
+            }
+            else if (isJumping && Time.time - jumpTime >= 0.1f) isJumping = false;
 
             // Walking: speed is divided by the weight carried.
             Vector3 move = Vector3.zero;
@@ -392,8 +400,7 @@ namespace GameNetcodeStuff
             sprintMeter = Mathf.Clamp01(sprintMeter - 0.08f);
             isJumping = true;
             jumpTime = Time.time;
-            fallValue = jumpForce;
-            fallValueUncapped = jumpForce;
+            jumpQueued = true;
             if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Jumping", true);
         }
 

@@ -42,6 +42,8 @@ namespace UnityEngine
         {
             public AudioClip clip;
             public float volume;
+            // The source's own volume when it played (heard at volume * sourceVolume).
+            public float sourceVolume;
             public float pitch;
             public float time;
         }
@@ -100,7 +102,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            OneShots.Add(new OneShot { clip = clip, volume = volumeScale, pitch = pitch, time = Time.time });
+            OneShots.Add(new OneShot { clip = clip, volume = volumeScale, sourceVolume = volume, pitch = pitch, time = Time.time });
         }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve)
