@@ -418,9 +418,16 @@ public static class Lobby
         flashlight.requiresBattery = false;
         Item soda = MakeItem("Red soda", 20, true, 48, 90, 1.04f, 0x5ED50DA1u, "RedSodaCan", "DropCan");
         Item axle = MakeItem("Large axle", 4, true, 36, 56, 1.16f, 0xA71E0004u, "LargeAxle", "DropMetalObject1");
+        // Noisy scrap: the cushion's farts and the duck's squeaks.
+        Item cushion = MakeItem("Whoopie cushion", 5, true, 6, 20, 1f, 0x3AF2C0D1u, "WhoopieCushion", "DropPlastic", typeof(WhoopieCushionItem));
+        ((WhoopieCushionItem)cushion.spawnPrefab.GetComponent<GrabbableObject>()).fartAudios = new[] { Clip("Fart1"), Clip("Fart2") };
+        Item duck = MakeItem("Rubber Ducky", 6, true, 2, 100, 1f, 0x3AF2C0D2u, "RubberDucky", "DropPlastic", typeof(NoisemakerProp));
+        ((NoisemakerProp)duck.spawnPrefab.GetComponent<GrabbableObject>()).noiseSFX = new[] { Clip("DuckSqueak") };
         itemList.itemsList.Add(flashlight);
         itemList.itemsList.Add(soda);
         itemList.itemsList.Add(axle);
+        itemList.itemsList.Add(cushion);
+        itemList.itemsList.Add(duck);
 
         unlockableList = ScriptableObject.CreateInstance<UnlockableItemsList>();
         unlockableList.name = "UnlockablesList";
@@ -453,7 +460,7 @@ public static class Lobby
     // An item and its prefab: a prop with a network object, a model, a drop sound source, a
     // collider and a scan node.
     static Item MakeItem(string itemName, int itemId, bool scrap, int min, int max, float weight, uint hash,
-        string prefabName, string dropSound)
+        string prefabName, string dropSound, System.Type kind = null)
     {
         Item item = ScriptableObject.CreateInstance<Item>();
         item.name = itemName.Replace(" ", "");
@@ -481,7 +488,7 @@ public static class Lobby
         material.SetTexture("_BaseColorMap", Texture2D.whiteTexture);
         renderer.sharedMaterial = material;
         prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
-        GrabbableObject grab = prefab.AddComponent<GrabbableObject>();
+        GrabbableObject grab = (GrabbableObject)prefab.AddComponent(kind ?? typeof(GrabbableObject));
         grab.itemProperties = item;
         grab.mainObjectRenderer = renderer;
         grab.grabbable = true;

@@ -143,8 +143,12 @@ namespace GameNetcodeStuff
                 if (isSprinting && !isExhausted) speed *= 2.25f;
                 else if (isCrouching) speed *= 0.5f;
                 Vector2 input = moveInputVector;
-                // Poison makes the player drift sideways as he walks.
-                if (poison > 0f) input.x += Mathf.Sin(Time.time * 2.5f) * Mathf.Clamp01(poison);
+                // Poison slows the player and makes him drift sideways as he walks.
+                if (poison > 0f)
+                {
+                    speed *= 0.75f;
+                    input.x += Mathf.Sin(Time.time * 2.5f) * Mathf.Clamp01(poison);
+                }
                 move = (transform.right * input.x + transform.forward * input.y) * speed;
             }
 
