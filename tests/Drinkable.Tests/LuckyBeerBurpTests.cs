@@ -139,6 +139,7 @@ namespace Drinkable.Tests
 
             // The grace: the same Bracken can't grab him again for a while.
             bracken.OnCollideWithPlayer(Body(me));
+            Assert.Null(me.inAnimationWithEnemy);
             Engine.Run(2f);
             Assert.Null(me.inAnimationWithEnemy);
             Assert.False(me.isPlayerDead);
@@ -205,7 +206,7 @@ namespace Drinkable.Tests
             dog.OnCollideWithPlayer(Body(me));
             Assert.False(me.isPlayerDead);
             Assert.False(Buffs.Has(BuffKind.Lucky));
-            Assert.Equal("LUCKY!", HUDManager.Instance.tipsPanelHeader.text);
+            Assert.Equal("It lunged right past you.", HUDManager.Instance.tipsPanelBody.text);
         }
 
         // ---- Craft Beer ----
@@ -280,7 +281,7 @@ namespace Drinkable.Tests
             Assert.Equal(0.82f, SoundManager.Instance.playerVoicePitchTargets[1]);
             Engine.Run(16f);
             AudioSource sounds = other.movementAudio.transform.Find("DrinkableSounds").GetComponent<AudioSource>();
-            Assert.NotEmpty(sounds.OneShots);
+            Assert.Contains(sounds.OneShots, s => s.clip.name == "DuckSqueak");
             Assert.True(other.playerBodyAnimator.GetBool("Damage"));
 
             FlagsOf(1, 0);
@@ -319,6 +320,8 @@ namespace Drinkable.Tests
             Assert.Equal(me, far.angryAtPlayer);
             Assert.Equal(2, far.currentBehaviourStateIndex);
             Assert.Contains(Messages.Outbox.Skip(sent), m => m.Name == BurpMsg && m.ClientId == 1);
+            AudioSource sounds = me.movementAudio.transform.Find("DrinkableSounds").GetComponent<AudioSource>();
+            Assert.Contains(sounds.OneShots, s => s.clip.name == "Fart1");
 
             // Within the scare time the near bug doesn't chase or bite him.
             Engine.Run(3f);
