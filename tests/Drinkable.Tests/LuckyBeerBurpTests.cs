@@ -240,15 +240,21 @@ namespace Drinkable.Tests
         }
 
         // Walks backwards for half a second; returns how far he got back and to the side.
+        // How far half a second's walk goes, with x the widest sway along the way.
         private static Vector3 Walk(PlayerControllerB p)
         {
             Vector3 start = p.transform.position;
             p.moveInputVector = new Vector2(0f, -1f);
-            Engine.Run(0.5f);
+            float sway = 0f;
+            for (int i = 0; i < 30; i++)
+            {
+                Engine.Frame();
+                sway = Mathf.Max(sway, Mathf.Abs(p.transform.position.x - start.x));
+            }
             p.moveInputVector = Vector2.zero;
             Vector3 moved = p.transform.position - start;
             p.transform.position = start;
-            return moved;
+            return new Vector3(sway, moved.y, moved.z);
         }
 
         [Fact]

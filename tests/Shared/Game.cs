@@ -30,10 +30,12 @@ namespace Drinkable.Tests
             }
         }
 
-        // A fresh lobby as host with the plugin loaded; a frame passes so Starts run.
+        // A fresh lobby as host with the plugin loaded; a frame passes so Starts run. The engine's
+        // random numbers start from the same seed each time, so a run doesn't depend on the clock.
         public static void NewLobby(int players = 2)
         {
             Start(Mods);
+            Random.InitState(1);
             Lobby.Open(players);
             Engine.Frame();
         }
