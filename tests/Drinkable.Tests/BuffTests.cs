@@ -14,13 +14,6 @@ namespace Drinkable.Tests
     {
         private static SodaConfig C => SodaConfig.Instance;
 
-        private static void Drink(PlayerControllerB p, string drink)
-        {
-            Lobby.Give(p, drink, 0);
-            InputSystem.Press("<Mouse>/leftButton");
-            Engine.Run(3.4f);
-        }
-
         private static void Jump() => InputSystem.Press("<Keyboard>/space");
 
         // Walks right for half a second; the distance walked.
@@ -72,7 +65,7 @@ namespace Drinkable.Tests
             float walked = Walk(me);
             float jumped = JumpHeight(me);
 
-            Drink(me, "Red soda");
+            Game.Drink("Red soda");
             Assert.True(Buffs.Has(BuffKind.SugarRush));
             Assert.Equal(walked * 1.1f, Walk(me), 3);
             // 15% more jump: the force is scaled by its root, the height by about 15%.
@@ -87,7 +80,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink(me, "Peach Soda"); // Sugar Mend: refills 15% faster
+            Game.Drink("Peach Soda"); // Sugar Mend: refills 15% faster
             me.sprintMeter = 0.5f;
             Engine.Run(1f);
             Assert.Equal(0.5f + 1.15f / 15f, me.sprintMeter, 3);
@@ -128,7 +121,7 @@ namespace Drinkable.Tests
             finally { C.EquivalenceReduction.Entry.Value = 10f; }
             Buffs.Remove(BuffKind.Equivalence);
 
-            Drink(me, "Climate Soda");
+            Game.Drink("Climate Soda");
             Assert.True(Buffs.Has(BuffKind.Adapted));
             var storm = new GameObject("Storm").AddComponent<StormyWeather>();
             storm.LightningStrike(me.transform.position, false);
@@ -164,14 +157,14 @@ namespace Drinkable.Tests
             C.RushTime.Entry.Value = 2f;
             try
             {
-                Drink(me, "Red soda");
+                Game.Drink("Red soda");
                 Engine.Run(2.1f);
                 Assert.False(Buffs.Has(BuffKind.SugarRush));
                 Assert.Equal(20f, Buffs.Get(BuffKind.SugarCrash).length);
 
                 // Another rush takes the crash away; with the crash off, none follows.
                 C.SugarCrash.Entry.Value = false;
-                Drink(me, "Red soda");
+                Game.Drink("Red soda");
                 Assert.False(Buffs.Has(BuffKind.SugarCrash));
                 Engine.Run(2.1f);
                 Assert.False(Buffs.Has(BuffKind.SugarRush));
@@ -196,10 +189,10 @@ namespace Drinkable.Tests
             C.MendTime.Entry.Value = 10f;
             try
             {
-                Drink(me, "Peach Soda");
+                Game.Drink("Peach Soda");
                 Engine.Run(1f);
                 Assert.InRange(me.health, 11, 12);
-                Drink(me, "Peach Soda");
+                Game.Drink("Peach Soda");
                 Engine.Run(10.5f);
                 Assert.Equal(30, me.health);
                 Assert.False(me.criticallyInjured);
@@ -218,13 +211,13 @@ namespace Drinkable.Tests
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
             Random.InitState(MysterySwiftSeed);
-            Drink(me, "Mystery Soda");
+            Game.Drink("Mystery Soda");
             Assert.Equal(new[] { BuffKind.Swift }, Buffs.All.Select(b => b.kind));
             Assert.Equal(180f, Buffs.Get(BuffKind.Swift).length);
             Assert.Equal(1.2f, Buffs.SpeedMul(), 4);
 
             Random.InitState(MysterySpringSeed);
-            Drink(me, "Mystery Soda");
+            Game.Drink("Mystery Soda");
             Assert.True(Buffs.Has(BuffKind.Spring));
             Assert.True(Buffs.Has(BuffKind.Hyponatremia)); // drunk on top of Swift
             Assert.Equal(1.25f * 0.85f, Buffs.JumpMul(), 4);
@@ -234,7 +227,7 @@ namespace Drinkable.Tests
             try
             {
                 me.drunkness = 0.5f;
-                Drink(me, "Mystery Soda");
+                Game.Drink("Mystery Soda");
                 Assert.False(Buffs.Has(BuffKind.Hyponatremia));
                 Assert.Equal(0f, me.drunkness);
                 Assert.True(Buffs.Has(BuffKind.Swift));
@@ -249,7 +242,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink(me, "Sparkle Soda");
+            Game.Drink("Sparkle Soda");
             var target = Listener(me.transform.position + me.transform.forward);
             target.enemyHP = 10;
 
@@ -275,7 +268,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land(); // the doors open: noises carry
             PlayerControllerB me = Lobby.Local;
-            Drink(me, "Hush Soda");
+            Game.Drink("Hush Soda");
             EnemyAI near = Listener(me.transform.position + Vector3.forward * 3f);
             EnemyAI far = Listener(me.transform.position + Vector3.forward * 12f);
 
@@ -307,7 +300,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink(me, "Rocket Fizz");
+            Game.Drink("Rocket Fizz");
             for (int landing = 0; landing < 2; landing++)
             {
                 Jump();
@@ -330,7 +323,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink(me, "ACE Soda");
+            Game.Drink("ACE Soda");
             Engine.Run(0.5f);
             Assert.Equal(78f, me.gameplayCamera.fieldOfView, 3);
             Light light = me.nightVision.transform.parent.Find("Drinkable Sharp Sight").GetComponent<Light>();
@@ -353,7 +346,7 @@ namespace Drinkable.Tests
         public void SodaGivesItsBuff(string drink, BuffKind kind, float seconds)
         {
             Game.NewLobby();
-            Drink(Lobby.Local, drink);
+            Game.Drink(drink);
             Assert.Equal(seconds, Buffs.Get(kind).length);
         }
     }

@@ -11,13 +11,6 @@ namespace Drinkable.Tests
 {
     public class HudTests
     {
-        private static void Drink(string name)
-        {
-            Lobby.Give(Lobby.Local, name, 0);
-            InputSystem.Press("<Mouse>/leftButton");
-            Engine.Run(3.4f);
-        }
-
         private static Transform Row => HUDManager.Instance.HUDContainer.transform.Find("Drinkable_StatusRow");
 
         private static TextMeshProUGUI Value(int slot) =>
@@ -42,9 +35,9 @@ namespace Drinkable.Tests
             SodaConfig.Instance.RushTime.Entry.Value = 1f;
             try
             {
-                Drink("Red soda");
+                Game.Drink("Red soda");
                 Engine.Run(1.2f); // the rush is over: Sugar Crash
-                Drink("Sparkle Soda"); // Brawn comes after the crash
+                Game.Drink("Sparkle Soda"); // Brawn comes after the crash
             }
             finally { SodaConfig.Instance.RushTime.Entry.Value = 60f; }
 
@@ -63,7 +56,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             SodaConfig.Instance.BrawnTime.Entry.Value = 8f;
-            try { Drink("Sparkle Soda"); }
+            try { Game.Drink("Sparkle Soda"); }
             finally { SodaConfig.Instance.BrawnTime.Entry.Value = 75f; }
 
             Engine.Run(3.5f);
@@ -78,7 +71,7 @@ namespace Drinkable.Tests
         public void OwnRowFollowsTheDisplaySettings()
         {
             Game.NewLobby();
-            Drink("Sparkle Soda");
+            Game.Drink("Sparkle Soda");
             var row = (RectTransform)Row;
             Vector2 home = row.anchoredPosition;
             SodaConfig c = SodaConfig.Instance;
@@ -111,7 +104,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
             me.isInsideFactory = true;
-            Drink("Cheesy Soda");
+            Game.Drink("Cheesy Soda");
             Vector3 eye = me.gameplayCamera.transform.position;
 
             Item axle = StartOfRound.Instance.allItemsList.itemsList.Find(i => i.itemName == "Large axle");
@@ -156,7 +149,7 @@ namespace Drinkable.Tests
             c.CrewTime.Entry.Value = 5f;
             try
             {
-                Drink("Buddy Spritz");
+                Game.Drink("Buddy Spritz");
                 Vector3 eye = me.gameplayCamera.transform.position;
                 mate.transform.position = me.transform.position + new Vector3(-6f, 0f, 8f);
                 Engine.Frame();
@@ -192,7 +185,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Image meter = Lobby.Local.sprintMeterUI;
             Color before = meter.color;
-            Drink("Vanilla Soda"); // Exquisite, purple
+            Game.Drink("Vanilla Soda"); // Exquisite, purple
             Engine.Run(2f);
             Color purple = BuffInfo.Purple;
             Assert.Equal(purple.r, meter.color.r, 2);

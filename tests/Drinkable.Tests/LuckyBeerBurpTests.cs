@@ -18,13 +18,6 @@ namespace Drinkable.Tests
 
         private static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
 
-        private static void Drink(string name)
-        {
-            Lobby.Give(Lobby.Local, name, 0);
-            InputSystem.Press("<Mouse>/leftButton");
-            Engine.Run(3.4f);
-        }
-
         private static T Enemy<T>(PlayerControllerB near, float distance) where T : EnemyAI
         {
             var enemy = new GameObject(typeof(T).Name).AddComponent<T>();
@@ -53,7 +46,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             Assert.True(Buffs.Has(BuffKind.Lucky));
 
             Random.InitState(6); // first draw 0.07, under the 0.25 miss chance
@@ -73,7 +66,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             SodaConfig.Instance.LuckyMiss.Entry.Value = 0f;
             try
             {
@@ -94,7 +87,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             Lobby.Land();
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             PlayerControllerB me = Lobby.Local;
             me.DamagePlayer(150, true, true, CauseOfDeath.Gravity, 0, true);
             Assert.True(me.isPlayerDead);
@@ -102,7 +95,7 @@ namespace Drinkable.Tests
 
             Game.NewLobby();
             Lobby.Land();
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             Lobby.Local.KillPlayer(Vector3.zero, true, CauseOfDeath.Strangulation);
             Assert.True(Lobby.Local.isPlayerDead);
         }
@@ -113,7 +106,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             var bracken = Enemy<FlowermanAI>(me, 1f);
             int sent = Messages.Outbox.Count;
 
@@ -151,7 +144,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             var giant = Enemy<ForestGiantAI>(me, 2f);
             giant.creatureAnimator = giant.gameObject.AddComponent<Animator>();
 
@@ -199,7 +192,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Lucky Lemonade");
+            Game.Drink("Lucky Lemonade");
             var dog = Enemy<MouthDogAI>(me, 1f);
             dog.SwitchToBehaviourState(3);
 
@@ -216,7 +209,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink("Craft Beer");
+            Game.Drink("Craft Beer");
             Assert.True(Buffs.Has(BuffKind.Tipsy));
             Assert.True(Buffs.Has(BuffKind.Wobbly));
             Assert.False(Buffs.Has(BuffKind.Drunk));
@@ -229,7 +222,7 @@ namespace Drinkable.Tests
             float expected = 0.6f * SodaConfig.Instance.TipsyParanoia.Value / 100f;
             Assert.InRange(me.insanityLevel - before, expected * 0.9f, expected * 1.1f);
 
-            Drink("Craft Beer");
+            Game.Drink("Craft Beer");
             Assert.True(Buffs.Has(BuffKind.Drunk));
             Assert.True(Buffs.Has(BuffKind.Staggering));
             Assert.False(Buffs.Has(BuffKind.Tipsy));
@@ -263,7 +256,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
             Vector3 sober = Walk(me);
-            Drink("Craft Beer");
+            Game.Drink("Craft Beer");
             Vector3 tipsy = Walk(me);
 
             Assert.True(Mathf.Abs(tipsy.x) > 0.05f);
@@ -304,7 +297,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Belch Cola");
+            Game.Drink("Belch Cola");
             Assert.Equal(3, Buffs.Get(BuffKind.BigBurp).count);
             var near = Enemy<HoarderBugAI>(me, 5f);
             var far = Enemy<HoarderBugAI>(me, 30f);
@@ -354,7 +347,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Belch Cola");
+            Game.Drink("Belch Cola");
             var flea = Enemy<CentipedeAI>(me, 0.5f);
             flea.ClingToPlayer(me);
             var lizard = Enemy<PufferAI>(me, 3f);

@@ -12,13 +12,6 @@ namespace Drinkable.Tests
 {
     public class SensesTests
     {
-        private static void Drink(string name)
-        {
-            Lobby.Give(Lobby.Local, name, 0);
-            InputSystem.Press("<Mouse>/leftButton");
-            Engine.Run(3.4f);
-        }
-
         private static T Enemy<T>(string name, Vector3 at) where T : EnemyAI
         {
             var go = new GameObject(name);
@@ -48,7 +41,7 @@ namespace Drinkable.Tests
             PlayerControllerB me = Lobby.Local;
             Enemy<HoarderBugAI>("Hoarding bug", me.transform.position + me.transform.forward * 10f);
             Enemy<FlowermanAI>("Bracken", me.transform.position + me.transform.forward * 80f);
-            Drink("Hunch Soda");
+            Game.Drink("Hunch Soda");
             Engine.Run(1f);
 
             HUDManager hud = HUDManager.Instance;
@@ -68,7 +61,7 @@ namespace Drinkable.Tests
             Lobby.Land();
             PlayerControllerB me = Lobby.Local, buddy = Lobby.Player(1);
             me.DamagePlayer(70);
-            Drink("Buddy Spritz");
+            Game.Drink("Buddy Spritz");
             Engine.Run(3f);
             Assert.True(Buffs.Has(BuffKind.Chill));
             Assert.Equal(32, me.health); // ChillHeal 2 after ChillHealEvery 2.5 s
@@ -91,7 +84,7 @@ namespace Drinkable.Tests
         public void PartyPopHostsAPartyAndCallsTheTeammates()
         {
             Game.NewLobby();
-            Drink("Party Pop");
+            Game.Drink("Party Pop");
             Assert.Equal(2, Buffs.Get(BuffKind.Party).tier);
             Assert.NotNull(GameObject.Find("Drinkable.Confetti"));
             Assert.Equal(1, Sent("Tinker.Drinkable.Party", 1));
@@ -129,7 +122,7 @@ namespace Drinkable.Tests
             Game.NewLobby();
             Lobby.Land();
             PlayerControllerB me = Lobby.Local;
-            Drink("Ghost Pepper Pop");
+            Game.Drink("Ghost Pepper Pop");
             var bug = Enemy<HoarderBugAI>("Hoarding bug", me.transform.position + Vector3.right);
             bug.angryAtPlayer = me;
             bug.angryTimer = 30f;
@@ -157,7 +150,7 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             PlayerControllerB me = Lobby.Local;
-            Drink("Ghost Pepper Pop");
+            Game.Drink("Ghost Pepper Pop");
             var web = new GameObject("SpiderWeb").AddComponent<SandSpiderWebTrap>();
             web.OnTriggerEnter(me.thisController);
             Engine.Frame();

@@ -43,6 +43,14 @@ namespace Drinkable.Tests
         // Runs before the loader with the settings folder, to leave files there as a player's game would have.
         public static System.Action<string> BeforeStart;
 
+        // The local player drinks a bought bottle of it to the end, as the game drives it.
+        public static void Drink(string name)
+        {
+            Lobby.Give(Lobby.Local, name, 0);
+            UnityEngine.InputSystem.InputSystem.Press("<Mouse>/leftButton");
+            Engine.Run(3.4f);
+        }
+
         // The optional mods this test project loads (set by the project's own helper).
         public static string[] Mods = new string[0];
 

@@ -9,18 +9,11 @@ namespace Drinkable.Tests
 {
     public class HudWithModsTests
     {
-        private static void Drink(string name)
-        {
-            Lobby.Give(Lobby.Local, name, 0);
-            InputSystem.Press("<Mouse>/leftButton");
-            Engine.Run(3.4f);
-        }
-
         [Fact]
         public void EladsHudShowsTheBuffsInsteadOfTheOwnRow()
         {
             Game.NewLobby();
-            Drink("Sparkle Soda");
+            Game.Drink("Sparkle Soda");
 
             Buff brawn = Buffs.Get(BuffKind.Brawn);
             Status s = StatusApi.Shown["Drinkable.Brawn"];
@@ -38,7 +31,7 @@ namespace Drinkable.Tests
         public void EladsHudBarsTakeTheHealingBuffsColour()
         {
             Game.NewLobby();
-            Drink("Peach Soda"); // Sugar Mend: a stamina buff that heals
+            Game.Drink("Peach Soda"); // Sugar Mend: a stamina buff that heals
             Engine.Run(2f);
 
             var hud = Object.FindObjectOfType<CustomHUD_Mono>();
