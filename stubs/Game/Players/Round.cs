@@ -300,18 +300,6 @@ public class RoundManager : NetworkBehaviour
     public Vector3 scrapSpawnCenter = new Vector3(0f, -200f, 0f);
     public float scrapSpawnRadius = 30f;
 
-    // Stand-in: the last noises played, newest last.
-    public struct Noise
-    {
-        public Vector3 position;
-        public float range;
-        public float loudness;
-        public int timesPlayedInSameSpot;
-        public bool insideClosedShip;
-        public int noiseID;
-    }
-    public readonly List<Noise> noisesPlayed = new List<Noise>();
-
     void Awake()
     {
         Instance = this;
@@ -371,12 +359,6 @@ public class RoundManager : NetworkBehaviour
         int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
     {
         if (noiseIsInsideClosedShip) noiseRange /= 2f;
-        noisesPlayed.Add(new Noise
-        {
-            position = noisePosition, range = noiseRange, loudness = noiseLoudness,
-            timesPlayedInSameSpot = timesPlayedInSameSpot, insideClosedShip = noiseIsInsideClosedShip, noiseID = noiseID,
-        });
-        if (noisesPlayed.Count > 64) noisesPlayed.RemoveAt(0);
         if (noiseIsInsideClosedShip && noiseLoudness < 0.9f) return;
         foreach (EnemyAI enemy in FindObjectsOfType<EnemyAI>())
             if (Vector3.Distance(enemy.transform.position, noisePosition) <= noiseRange)
