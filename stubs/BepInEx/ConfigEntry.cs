@@ -59,7 +59,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -84,8 +83,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + Convert.ToString(MinValue, CultureInfo.InvariantCulture) +

@@ -7,14 +7,11 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
         Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
         Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
     }
 
     // One logged line (stand-in only: what Logger.Messages holds).
@@ -42,10 +39,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data?.ToString());
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

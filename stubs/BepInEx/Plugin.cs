@@ -58,8 +58,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public IEnumerable<BepInDependency> Dependencies { get; set; }
-        public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }
 
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";

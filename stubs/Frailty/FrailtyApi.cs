@@ -11,13 +11,6 @@ namespace Frailty {
         Slipping = 1,      // a wound that keeps bleeding for bleedTime seconds
         Numb = 2,
         BrokenLeg = 3,
-        BrokenArm = 4,
-        Concussion = 5,
-        Burned = 6,
-        Poisoned = 7,
-        Sprained = 8,
-        Bruised = 9,
-        Fractured = 10,
         Painkillers = 11,
         Adrenaline = 12,
         Splinted = 13

@@ -26,7 +26,6 @@ public class Item : ScriptableObject
     public bool twoHanded;
     public bool twoHandedAnimation;
     public bool requiresBattery;
-    public bool canBeGrabbedBeforeGameStart;
     public bool itemSpawnsOnGround = true;
     public float verticalOffset;
     public Vector3 positionOffset;
@@ -251,7 +250,6 @@ public class ScanNodeProperties : MonoBehaviour
     public string headerText = "";
     public string subText = "";
     public int scrapValue;
-    public int creatureScanID = -1;
     // 0 = general, 1 = danger, 2 = scrap.
     public int nodeType;
 }
@@ -263,7 +261,6 @@ public class DeadBodyInfo : MonoBehaviour
     public int playerObjectId;
     public Transform[] bodyParts = new Transform[0];
     public GrabbableObject grabBodyObject;
-    public Transform attachedTo;
     public bool isInShip;
     public bool deactivated;
     public CauseOfDeath causeOfDeath;

@@ -23,10 +23,6 @@ public enum CauseOfDeath
     Electrocution,
     Kicking,
     Burning,
-    Stabbing,
-    Fan,
-    Inertia,
-    Snipped,
 }
 
 namespace GameNetcodeStuff
@@ -68,7 +64,6 @@ namespace GameNetcodeStuff
         public int isMovementHindered;
         public bool isUnderwater;
         public bool isSinking;
-        public float sinkingValue;
         public float fallValue;
         public float fallValueUncapped;
         public bool takingFallDamage = true;

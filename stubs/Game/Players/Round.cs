@@ -25,7 +25,6 @@ public class UnlockableItem
     public bool hasBeenMoved;
     public Vector3 placedPosition;
     public Vector3 placedRotation;
-    public TerminalNode shopSelectionNode;
 }
 
 public class UnlockableItemsList : ScriptableObject
@@ -37,8 +36,6 @@ public class UnlockableItemsList : ScriptableObject
 public class EndOfGameStats
 {
     public int daysSpent;
-    public int scrapValueCollected;
-    public int deaths;
 }
 
 [System.Serializable]
@@ -400,10 +397,8 @@ public class GameNetworkManager : MonoBehaviour
 
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
-    public int saveFileNum;
     public bool isHostingGame;
     public bool gameHasStarted;
-    public bool disableSteam = true;
 
     void Awake()
     {

@@ -10,7 +10,6 @@ using UnityEngine;
 // Keeps an object at its offset from the ship.
 public class AutoParentToShip : NetworkBehaviour
 {
-    public bool disableObject;
     public bool overrideOffset;
     public Vector3 positionOffset;
     public Vector3 rotationOffset;
@@ -51,7 +50,6 @@ public class PlaceableShipObject : MonoBehaviour
 public class ShipBuildModeManager : NetworkBehaviour
 {
     public static ShipBuildModeManager Instance { get; private set; }
-    public bool InBuildMode;
 
     void Awake() => Instance = this;
 
@@ -105,8 +103,6 @@ public class InteractEvent
 
     public void AddListener(Action<PlayerControllerB> call) => listeners.Add(call);
 
-    public void RemoveListener(Action<PlayerControllerB> call) => listeners.Remove(call);
-
     public void Invoke(PlayerControllerB player)
     {
         foreach (Action<PlayerControllerB> l in listeners.ToArray()) l(player);
@@ -114,19 +110,7 @@ public class InteractEvent
 }
 
 [Serializable]
-public class InteractEventFloat
-{
-    readonly List<Action<float>> listeners = new List<Action<float>>();
-
-    public void AddListener(Action<float> call) => listeners.Add(call);
-
-    public void RemoveListener(Action<float> call) => listeners.Remove(call);
-
-    public void Invoke(float value)
-    {
-        foreach (Action<float> l in listeners.ToArray()) l(value);
-    }
-}
+public class InteractEventFloat { }
 
 // Something a player looks at and presses [E] on.
 public class InteractTrigger : MonoBehaviour

@@ -47,12 +47,6 @@ public class FlowermanAI : EnemyAI
         carryingPlayerBody = carryingBody;
         if (!carryingBody) bodyBeingCarried = null;
     }
-
-    public void DropPlayerBody()
-    {
-        carryingPlayerBody = false;
-        bodyBeingCarried = null;
-    }
 }
 
 // Forest Giant: picks a player up and eats them.
@@ -103,12 +97,6 @@ public class MaskedPlayerEnemy : EnemyAI
     public float killAnimationTime = 2f;
     private Coroutine killAnimation;
 
-    public override void OnCollideWithPlayer(Collider other)
-    {
-        PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other, inKillAnimation);
-        if (player != null) KillPlayerAnimationServerRpc((int)player.playerClientId);
-    }
-
     public void KillPlayerAnimationServerRpc(int playerObjectId)
     {
         PlayerControllerB player = PlayerAt(playerObjectId);
@@ -140,39 +128,11 @@ public class MaskedPlayerEnemy : EnemyAI
     }
 }
 
-// Old Bird: grabs a player and torches them; its agent is off meanwhile.
+// Old Bird: the flag of its torch grab and the cancel of it (no grab is started here).
 public class RadMechAI : EnemyAI
 {
     public bool inTorchPlayerAnimation;
-    public float torchPlayerTime = 3f;
     private Coroutine torchPlayer;
-
-    public override void OnCollideWithPlayer(Collider other)
-    {
-        PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other, inTorchPlayerAnimation);
-        if (player != null) GrabPlayerServerRpc((int)player.playerClientId);
-    }
-
-    public void GrabPlayerServerRpc(int playerId)
-    {
-        PlayerControllerB player = PlayerAt(playerId);
-        if (player == null || inTorchPlayerAnimation || isEnemyDead) return;
-        inTorchPlayerAnimation = true;
-        GrabPlayer(player);
-        if (agent != null) agent.enabled = false;
-        torchPlayer = StartCoroutine(TorchPlayerAnimation(player));
-    }
-
-    private IEnumerator TorchPlayerAnimation(PlayerControllerB player)
-    {
-        yield return new WaitForSeconds(torchPlayerTime);
-        torchPlayer = null;
-        if (!isEnemyDead && player.inAnimationWithEnemy == this)
-            player.KillPlayer(Vector3.zero, true, CauseOfDeath.Burning);
-        inTorchPlayerAnimation = false;
-        LetGoOfPlayer();
-        if (agent != null) agent.enabled = true;
-    }
 
     // Stops the torching on this machine; the server also clears the grab flags.
     public void CancelTorchPlayerAnimation()

@@ -26,7 +26,6 @@ public class EnemyAI : NetworkBehaviour, IHittable
     public EnemyType enemyType;
     public bool isEnemyDead;
     public int enemyHP = 3;
-    public bool isOutside;
     // Seconds of stun left.
     public float stunNormalizedTimer;
     // While above 0, a new stun does not take.

@@ -136,7 +136,7 @@ public class SpikeRoofTrap : NetworkBehaviour
     }
 }
 
-// Steam valve: bursts at its set time and leaks until repaired.
+// Steam valve: bursts at its set time and leaks (nothing repairs it here).
 public class SteamValveHazard : NetworkBehaviour
 {
     public float valveBurstTime = float.MaxValue;
@@ -152,11 +152,6 @@ public class SteamValveHazard : NetworkBehaviour
     {
         valveHasBurst = true;
         valveHasBeenRepaired = false;
-    }
-
-    public void FixValve()
-    {
-        if (valveHasBurst) valveHasBeenRepaired = true;
     }
 }
 
@@ -226,5 +221,4 @@ public class EntranceTeleport : NetworkBehaviour
 {
     public int entranceId;
     public bool isEntranceToBuilding;
-    public Transform entrancePoint;
 }

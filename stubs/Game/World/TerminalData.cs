@@ -13,18 +13,11 @@ public class TerminalNode : ScriptableObject
     public int buyItemIndex = -1;
     public bool isConfirmationNode;
     public int itemCost;
-    public int playerDefinedAmount;
     public CompatibleNoun[] terminalOptions = new CompatibleNoun[0];
     // Only the words of terminalOptions are understood while this node is shown.
     public bool overrideOptions;
     public int shipUnlockableID = -1;
     public bool buyUnlockable;
-    public bool returnFromStorage;
-    public int buyRerouteToMoon = -1;
-    public int displayPlanetInfo = -1;
-    public int creatureFileID = -1;
-    public int storyLogFileID = -1;
-    public bool acceptAnything;
     public int playSyncedClip = -1;
 }
 
@@ -37,7 +30,6 @@ public class TerminalKeyword : ScriptableObject
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
     public TerminalNode specialKeywordResult;
     public TerminalKeyword defaultVerb;
-    public bool accessTerminalObjects;
 }
 
 // Links a noun keyword to the node it leads to (under a verb, or as a node option).

@@ -8,8 +8,7 @@ using UnityEngine;
 namespace LethalLib.Modules {
     public enum StoreType {
         None,
-        ShipUpgrade,
-        Decor
+        ShipUpgrade
     }
 
     public class RegisteredUnlockable {

@@ -12,25 +12,16 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
 
-        public string tag
-        {
-            get => gameObject.tag;
-            set => gameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => gameObject.tag == tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -47,8 +38,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && gameObject is not null) Engine.RefreshBehaviour(mb, gameObject.activeInHierarchy);
             }
         }
-
-        public bool isActiveAndEnabled => enabledFlag && !destroyed && gameObject is not null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -77,12 +66,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in coroutines.ToArray())
                 if (c.methodName == methodName) c.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-                if (ReferenceEquals(c.root, routine)) c.Stop();
         }
 
         public void StopCoroutine(Coroutine routine)

@@ -6,11 +6,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Sphere = 0,
-        Capsule = 1,
-        Cylinder = 2,
         Cube = 3,
-        Plane = 4,
         Quad = 5
     }
 
@@ -40,7 +36,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
 
         public bool activeSelf => active;
 
@@ -61,8 +56,6 @@ namespace UnityEngine
             active = value;
             Engine.Refresh(this);
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         // ---- components ----
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -120,22 +113,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            Collect(this, typeof(T), list, false, true, false);
-            return list.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            Collect(this, type, list, false, true, false);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
             => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
 
@@ -146,16 +123,12 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : null;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(this, typeof(T), list, true, includeInactive, false);
             return list.ToArray();
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -166,17 +139,6 @@ namespace UnityEngine
                 if (c != null) return (T)(object)c;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parentT)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                Collect(t.gameObject, typeof(T), list, false, true, false);
-            }
-            return list.ToArray();
         }
 
         // Depth first, the object itself first; children only when deep.

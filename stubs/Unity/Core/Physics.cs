@@ -14,8 +14,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        int mask;
-
         // The engine's built-in layers and the game's own layers.
         static readonly Dictionary<string, int> layers = new Dictionary<string, int>
         {
@@ -23,11 +21,6 @@ namespace UnityEngine
             ["Props"] = 6, ["Room"] = 8, ["InteractableObject"] = 9, ["Colliders"] = 11, ["Enemies"] = 19,
             ["MapHazards"] = 21, ["PlaceableShipObjects"] = 26, ["PlacementBlocker"] = 27
         };
-
-        public int value { get => mask; set => mask = value; }
-
-        public static implicit operator int(LayerMask m) => m.mask;
-        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
 
         // -1 for a name that is no layer.
         public static int NameToLayer(string layerName)
@@ -66,7 +59,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => col;
-        public Transform transform => col != null ? col.transform : null;
     }
 
     public class Collider : Component

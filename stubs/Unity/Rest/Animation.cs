@@ -6,8 +6,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         [System.NonSerialized] readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-        [System.NonSerialized] readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        [System.NonSerialized] readonly Dictionary<string, int> ints = new Dictionary<string, int>();
         [System.NonSerialized] readonly Dictionary<int, string> states = new Dictionary<int, string>();
 
         // A trigger is a bool that stays set until reset, as GetBool reports it in the engine.
@@ -15,18 +13,11 @@ namespace UnityEngine
         public void ResetTrigger(string name) => bools[name] = false;
         public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => ints[name] = value;
-        public int GetInteger(string name) => ints.TryGetValue(name, out var v) ? v : 0;
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1)
         {
             states[layer < 0 ? 0 : layer] = stateName;
         }
-
-        // Stand-in: the state last faded to on a layer, or null.
-        public string CurrentState(int layer = 0) => states.TryGetValue(layer, out var s) ? s : null;
     }
 }
 

@@ -15,9 +15,6 @@ namespace UnityEngine
     public enum AudioSourceCurveType
     {
         CustomRolloff,
-        SpatialBlend,
-        ReverbZoneMix,
-        Spread,
     }
 
     public class AnimationCurve { }

@@ -67,13 +67,6 @@ namespace Unity.Netcode
             else Put(MemoryMarshal.AsBytes(s.AsSpan()));
         }
 
-        public void WriteValueSafe<T>(T[] array) where T : unmanaged
-        {
-            int n = array?.Length ?? 0;
-            WriteValueSafe(in n);
-            if (n > 0) Put(MemoryMarshal.AsBytes(array.AsSpan()));
-        }
-
         public byte[] ToArray()
         {
             var r = new byte[Length];
@@ -134,14 +127,6 @@ namespace Unity.Netcode
             }
             else s = new string(MemoryMarshal.Cast<byte, char>(Take(checked((int)n * 2))));
         }
-
-        public void ReadValueSafe<T>(out T[] array) where T : unmanaged
-        {
-            ReadValueSafe(out int n);
-            array = MemoryMarshal.Cast<byte, T>(Take(checked(n * Unsafe.SizeOf<T>()))).ToArray();
-        }
-
-        public byte[] ToArray() => (byte[])s.buffer.Clone();
 
         public void Dispose() { }
     }

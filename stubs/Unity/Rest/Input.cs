@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
     {
         Value,
         Button,
-        PassThrough,
     }
 
     public struct InputBinding
@@ -41,7 +40,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public IReadOnlyList<InputBinding> bindings => list;
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -54,8 +52,6 @@ namespace UnityEngine.InputSystem
             this.type = type;
             if (!string.IsNullOrEmpty(binding)) list.Add(new InputBinding(binding));
         }
-
-        public void AddBinding(string path) => list.Add(new InputBinding(path));
 
         public void Enable()
         {

@@ -14,7 +14,6 @@ namespace Unity.Netcode
         UnreliableSequenced,
         Reliable,
         ReliableSequenced,
-        ReliableFragmentedSequenced,
     }
 
     public class NetworkManager : MonoBehaviour
@@ -182,22 +181,10 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
     }
-
-    // An Rpc is a plain method call in the stand-in; the attributes only mark the methods.
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute
-    {
-        public bool RequireOwnership = true;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute { }
 
     public class NotServerException : Exception { public NotServerException(string m) : base(m) { } }
     public class NotListeningException : Exception { public NotListeningException(string m) : base(m) { } }
@@ -227,11 +214,6 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
             handlers[name] = callback;
-        }
-
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            handlers.Remove(name);
         }
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)

@@ -10,8 +10,6 @@ namespace UnityEngine.Rendering
     {
         Off,
         On,
-        TwoSided,
-        ShadowsOnly,
     }
 }
 
@@ -76,21 +74,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
     }
 
     public class Texture : Object
@@ -124,26 +108,6 @@ namespace UnityEngine
                 return white;
             }
         }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size");
-            Array.Copy(colors, pixels, pixels.Length);
-        }
-
-        public void Apply() { }
     }
 
     public class Sprite : Object
@@ -179,8 +143,6 @@ namespace UnityEngine
         [SerializeField] Material[] m_Materials = new Material[0];
         [SerializeField] bool m_Enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        // The instances made by material / materials, so a renderer copies a shared material once.
-        [NonSerialized] readonly HashSet<Material> owned = new HashSet<Material>();
 
         public bool enabled
         {
@@ -205,55 +167,14 @@ namespace UnityEngine
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
         }
-
-        // This renderer's own copy of its first material, made on first use.
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                if (m == null || owned.Contains(m)) return m;
-                var copy = new Material(m) { name = m.name + " (Instance)" };
-                owned.Add(copy);
-                sharedMaterial = copy;
-                return copy;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                var mats = (Material[])m_Materials.Clone();
-                for (int i = 0; i < mats.Length; i++)
-                {
-                    if (mats[i] == null || owned.Contains(mats[i])) continue;
-                    mats[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" };
-                    owned.Add(mats[i]);
-                }
-                m_Materials = (Material[])mats.Clone();
-                return mats;
-            }
-            set => sharedMaterials = value;
-        }
     }
 
     public class MeshRenderer : Renderer { }
 
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-    }
-
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
         public float intensity = 1f;
         public float range = 10f;
-        public Color color = Color.white;
     }
 
     public class Camera : Behaviour
@@ -262,17 +183,6 @@ namespace UnityEngine
         // The part of the screen the camera draws to, in 0..1 screen units.
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
         float? aspectSet;
-
-        // The first enabled camera tagged MainCamera.
-        public static Camera main
-        {
-            get
-            {
-                foreach (var c in FindObjectsOfType<Camera>())
-                    if (c.enabled && c.CompareTag("MainCamera")) return c;
-                return null;
-            }
-        }
 
         public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
 
@@ -291,13 +201,6 @@ namespace UnityEngine
             float x = d.x / (d.z * tanHalf * aspect);
             float y = d.y / (d.z * tanHalf);
             return new Vector3(x * 0.5f + 0.5f, y * 0.5f + 0.5f, d.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            Rect p = pixelRect;
-            return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
         }
 
         public Vector3 ViewportToWorldPoint(Vector3 position)
@@ -360,24 +263,9 @@ namespace UnityEngine
 
         public MainModule main => new MainModule(this);
 
-        public bool isPlaying { get; private set; }
-
-        public int particleCount
-        {
-            get
-            {
-                born.RemoveAll(t => Time.time - t >= startLifetime.constant);
-                return born.Count;
-            }
-        }
-
         public void Emit(int count)
         {
             for (int i = 0; i < count; i++) born.Add(Time.time);
         }
-
-        public void Play() => isPlaying = true;
-
-        public void Stop() => isPlaying = false;
     }
 }

@@ -10,21 +10,13 @@ namespace TMPro
     {
         TopLeft = 257,
         Top = 258,
-        TopRight = 260,
-        Left = 513,
         Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
         Bottom = 1026,
-        BottomRight = 1028,
     }
 
     public enum TextOverflowModes
     {
         Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
     }
 
     public class TMP_FontAsset : ScriptableObject

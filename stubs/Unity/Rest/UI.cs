@@ -189,7 +189,6 @@ namespace UnityEngine
         public Camera worldCamera;
         public float planeDistance = 100f;
         public float scaleFactor = 1f;
-        public int sortingOrder;
 
         // The topmost canvas above (or at) this one.
         public Canvas rootCanvas
@@ -303,7 +302,6 @@ namespace UnityEngine.UI
 
     public class RawImage : MaskableGraphic
     {
-        public Texture texture;
         public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
     }
 }
