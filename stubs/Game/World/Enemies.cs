@@ -187,7 +187,7 @@ public class HoarderBugAI : EnemyAI
     {
         base.DoAIInterval();
         if (isEnemyDead) return;
-        watchingPlayer = ClosestPlayer(watchRange);
+        watchingPlayer = EnemyAI.ClosestPlayer(transform.position, watchRange);
         annoyanceMeter = watchingPlayer != null
             ? annoyanceMeter + AIIntervalTime
             : Mathf.Max(0f, annoyanceMeter - AIIntervalTime);
@@ -206,21 +206,6 @@ public class HoarderBugAI : EnemyAI
             targetPlayer = null;
             SwitchToBehaviourState(1);
         }
-    }
-
-    private PlayerControllerB ClosestPlayer(float range)
-    {
-        PlayerControllerB best = null;
-        float bestDistance = range;
-        StartOfRound round = StartOfRound.Instance;
-        if (round == null || round.allPlayerScripts == null) return null;
-        foreach (PlayerControllerB p in round.allPlayerScripts)
-        {
-            if (p == null || p.isPlayerDead || !p.isPlayerControlled) continue;
-            float d = Vector3.Distance(transform.position, p.transform.position);
-            if (d <= bestDistance) { bestDistance = d; best = p; }
-        }
-        return best;
     }
 
     // Bites while chasing, at most twice a second.

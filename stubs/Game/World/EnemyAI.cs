@@ -166,4 +166,20 @@ public class EnemyAI : NetworkBehaviour, IHittable
         inSpecialAnimationWithPlayer = null;
         inSpecialAnimation = false;
     }
+
+    // The closest living player within range of a point.
+    internal static PlayerControllerB ClosestPlayer(Vector3 at, float range)
+    {
+        PlayerControllerB best = null;
+        float bestDistance = range;
+        StartOfRound round = StartOfRound.Instance;
+        if (round == null || round.allPlayerScripts == null) return null;
+        foreach (PlayerControllerB p in round.allPlayerScripts)
+        {
+            if (p == null || p.isPlayerDead || !p.isPlayerControlled) continue;
+            float d = Vector3.Distance(at, p.transform.position);
+            if (d <= bestDistance) { bestDistance = d; best = p; }
+        }
+        return best;
+    }
 }

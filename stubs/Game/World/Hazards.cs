@@ -49,20 +49,7 @@ public class Turret : NetworkBehaviour
     }
 
     // The closest living player within range.
-    public PlayerControllerB CheckForPlayersInRange(float range = 3f)
-    {
-        PlayerControllerB best = null;
-        float bestDistance = range;
-        StartOfRound round = StartOfRound.Instance;
-        if (round == null || round.allPlayerScripts == null) return null;
-        foreach (PlayerControllerB p in round.allPlayerScripts)
-        {
-            if (p == null || p.isPlayerDead || !p.isPlayerControlled) continue;
-            float d = Vector3.Distance(transform.position, p.transform.position);
-            if (d <= bestDistance) { bestDistance = d; best = p; }
-        }
-        return best;
-    }
+    public PlayerControllerB CheckForPlayersInRange(float range = 3f) => EnemyAI.ClosestPlayer(transform.position, range);
 }
 
 // Landmine: the local player stepping on it arms it; stepping off sets it off.
