@@ -26,7 +26,8 @@ namespace Host
             Loader.Start(run, optional);
             Lobby.Open();
             Engine.Run(seconds);
-            Console.WriteLine("Settings: " + Path.Combine(BepInEx.Paths.ConfigPath, "Fizzwright.Drinkable.cfg"));
+            string settings = Path.Combine(BepInEx.Paths.ConfigPath, "Fizzwright.Drinkable.cfg");
+            if (File.Exists(settings)) Console.WriteLine("Settings: " + settings);
             return 0;
         }
     }
