@@ -116,8 +116,9 @@ namespace Drinkable
             {
                 r.ReadValueSafe(out ulong player);
                 var nm = NetworkManager.Singleton;
-                // Only the server relays, and never a message whose sender is itself.
-                if (nm.IsServer && sender != nm.LocalClientId) Send(player);    // pass it on
+                // Only the server relays, and never a message whose sender is itself. The copy
+                // the relay hands to the server itself plays it here.
+                if (nm.IsServer && sender != nm.LocalClientId) { Send(player); return; }    // pass it on
                 var me = GameNetworkManager.Instance?.localPlayerController;
                 if (me != null && me.playerClientId == player) return;          // the burper did it already
                 Happen(player);

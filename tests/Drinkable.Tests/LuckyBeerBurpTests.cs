@@ -320,7 +320,7 @@ namespace Drinkable.Tests
             Assert.Equal(2, far.currentBehaviourStateIndex);
             Assert.Contains(Messages.Outbox.Skip(sent), m => m.Name == BurpMsg && m.ClientId == 1);
             AudioSource sounds = me.movementAudio.transform.Find("DrinkableSounds").GetComponent<AudioSource>();
-            Assert.Contains(sounds.OneShots, s => s.clip.name == "Fart1");
+            Assert.Single(sounds.OneShots, s => s.clip.name == "Fart1");
 
             // Within the scare time the near bug doesn't chase or bite him.
             Engine.Run(3f);
@@ -339,6 +339,21 @@ namespace Drinkable.Tests
             InputSystem.Press("<Keyboard>/r");
             InputSystem.Press("<Keyboard>/r");
             Assert.Equal(1, Buffs.Get(BuffKind.BigBurp).count);
+        }
+
+        [Fact]
+        public void AClientsBurpPlaysOnceOnTheHostAndIsRelayedOnce()
+        {
+            Game.NewLobby(3);
+            PlayerControllerB other = Lobby.Player(1);
+            int sent = Messages.Outbox.Count;
+            using var w = new FastBufferWriter(16, Allocator.Temp);
+            w.WriteValueSafe(other.playerClientId);
+
+            Messages.HandIn(BurpMsg, 1, w.ToArray());
+            AudioSource sounds = other.movementAudio.transform.Find("DrinkableSounds").GetComponent<AudioSource>();
+            Assert.Single(sounds.OneShots, s => s.clip.name == "Fart1");
+            Assert.Single(Messages.Outbox.Skip(sent), m => m.Name == BurpMsg && m.ClientId == 2);
         }
 
         [Fact]
