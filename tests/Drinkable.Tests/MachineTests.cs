@@ -211,6 +211,7 @@ namespace Drinkable.Tests
         public void ClaimsStockAndPlaceAreKeptInTheSave()
         {
             VendingMachine m = BuyMachine(2000);
+            Lobby.EndDay(); // a day past the first, which the reload must read back
             Assert.NotNull(Use(m, 0)); // the free one
             Assert.NotNull(Use(m, Sparkle));
             int stock = MachineKind.Soda.Net.StockLeft(Sparkle);

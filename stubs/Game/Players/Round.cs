@@ -136,6 +136,7 @@ public class StartOfRound : NetworkBehaviour
     {
         if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
         {
+            gameStats.daysSpent = ES3.Load("Stats_DaysSpent", GameNetworkManager.Instance.currentSaveFileName, 0);
             LoadUnlockables();
             LoadShipGrabbableItems();
         }
