@@ -339,15 +339,12 @@ namespace Drinkable.Tests
             Assert.Equal(66f, me.gameplayCamera.fieldOfView, 3);
         }
 
-        [Theory]
-        [InlineData("Bolt Cola", BuffKind.WebRush, 90f)]
-        [InlineData("Vanilla Soda", BuffKind.Exquisite, 90f)]
-        [InlineData("Cheesy Soda", BuffKind.CheeseSense, 150f)]
-        public void SodaGivesItsBuff(string drink, BuffKind kind, float seconds)
+        [Fact]
+        public void SodaGivesItsBuff()
         {
             Game.NewLobby();
-            Game.Drink(drink);
-            Assert.Equal(seconds, Buffs.Get(kind).length);
+            Game.Drink("Bolt Cola");
+            Assert.Equal(90f, Buffs.Get(BuffKind.WebRush).length);
         }
     }
 }

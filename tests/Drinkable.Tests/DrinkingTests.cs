@@ -21,19 +21,24 @@ namespace Drinkable.Tests
             GrabbableObject bottle = Lobby.Give(me, "Sparkle Soda", 80);
             Assert.Equal(DrinkDef.Tip, HUDManager.Instance.controlTipLines[1].text);
 
-            Click();
-            Engine.Frame();
-            Assert.True(Buffs.Has(BuffKind.Hydration));
-            Assert.True(me.playerBodyAnimator.GetBool("useTZPItem"));
-            Assert.True(Vector3.Distance(bug.lastNoisePosition, me.transform.position) < 3f); // heard it
-            Engine.Run(3.4f);
+            SodaConfig.Instance.EmptyValuePercent.Entry.Value = 25f;
+            try
+            {
+                Click();
+                Engine.Frame();
+                Assert.True(Buffs.Has(BuffKind.Hydration));
+                Assert.True(me.playerBodyAnimator.GetBool("useTZPItem"));
+                Assert.True(Vector3.Distance(bug.lastNoisePosition, me.transform.position) < 3f); // heard it
+                Engine.Run(3.4f);
+            }
+            finally { SodaConfig.Instance.EmptyValuePercent.Entry.Value = 100f; }
 
             Assert.True(Buffs.Has(BuffKind.Brawn));
             Assert.False(Buffs.Has(BuffKind.Hydration));
             Assert.False(me.playerBodyAnimator.GetBool("useTZPItem"));
             Assert.Equal(bottle, me.currentlyHeldObjectServer);
             Assert.Equal("Empty Sparkle Soda", bottle.GetComponentInChildren<ScanNodeProperties>(true).headerText);
-            Assert.Equal(80, bottle.scrapValue);
+            Assert.Equal(20, bottle.scrapValue); // a quarter of 80
             Assert.DoesNotContain(DrinkDef.Tip, HUDManager.Instance.controlTipLines[1].text);
 
             // An empty bottle can't be drunk again.

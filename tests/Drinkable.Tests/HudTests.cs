@@ -41,11 +41,10 @@ namespace Drinkable.Tests
             }
             finally { SodaConfig.Instance.RushTime.Entry.Value = 60f; }
 
-            Buff crash = Buffs.Get(BuffKind.SugarCrash);
-            Assert.NotNull(crash);
+            Assert.True(Buffs.Has(BuffKind.SugarCrash));
             Assert.True(Row.gameObject.activeSelf);
             Assert.Equal("1:15", Value(0).text);
-            Assert.Equal(Visuals.FormatTime(crash.Left), Value(1).text);
+            Assert.Equal("17s", Value(1).text); // 16.2 s of the crash left, rounded up
             Assert.Equal(new Color(BuffInfo.Gold.r, BuffInfo.Gold.g, BuffInfo.Gold.b, 0.5f), Row.Find("Buff0/Frame").GetComponent<Image>().color);
             Assert.Equal(new Color(BuffInfo.Red.r, BuffInfo.Red.g, BuffInfo.Red.b, 0.22f), Row.Find("Buff1/Frame").GetComponent<Image>().color);
             Assert.Equal(Color.white, Value(1).color);

@@ -14,10 +14,10 @@ namespace Drinkable.Tests
         {
             Game.NewLobby();
             Game.Drink("Sparkle Soda");
+            Engine.Run(10.5f); // 64.3 s of Brawn left
 
-            Buff brawn = Buffs.Get(BuffKind.Brawn);
             Status s = StatusApi.Shown["Drinkable.Brawn"];
-            Assert.Equal(Visuals.FormatTime(brawn.Left), s.time);
+            Assert.Equal("1:05", s.time);
             Assert.Equal("Brawn", s.title);
             Assert.Equal(BuffInfo.Description(BuffKind.Brawn), s.description);
             Assert.True(s.positive);
@@ -31,17 +31,18 @@ namespace Drinkable.Tests
         public void EladsHudBarsTakeTheHealingBuffsColour()
         {
             Game.NewLobby();
-            Game.Drink("Peach Soda"); // Sugar Mend: a stamina buff that heals
+            Game.Drink("Peach Soda"); // Sugar Mend: a stamina buff that heals, pink
+            Game.Drink("Vanilla Soda"); // Exquisite: the first stamina buff, purple
             Engine.Run(2f);
 
             var hud = Object.FindObjectOfType<CustomHUD_Mono>();
-            Color pink = BuffInfo.Color(BuffKind.SugarMend);
-            foreach (Color bar in new[] { hud.staminaBar.color, hud.healthBar.color })
-            {
-                Assert.Equal(pink.r, bar.r, 2);
-                Assert.Equal(pink.g, bar.g, 2);
-                Assert.Equal(pink.b, bar.b, 2);
-            }
+            Color stamina = hud.staminaBar.color, health = hud.healthBar.color;
+            Assert.Equal(0.75f, stamina.r, 2);
+            Assert.Equal(0.5f, stamina.g, 2);
+            Assert.Equal(1f, stamina.b, 2);
+            Assert.Equal(1f, health.r, 2);
+            Assert.Equal(0.55f, health.g, 2);
+            Assert.Equal(0.75f, health.b, 2);
             Assert.Equal(1f, hud.healthGroup.alpha); // shown while tinted, though health is full
         }
     }
