@@ -28,7 +28,7 @@ namespace Drinkable.Tests
         }
 
         [Fact]
-        public void EladsHudBarsTakeTheHealingBuffsColour()
+        public void EladsHudBarsTakeTheirBuffsColours()
         {
             Game.NewLobby();
             Game.Drink("Peach Soda"); // Sugar Mend: a stamina buff that heals, pink
