@@ -30,8 +30,9 @@ namespace Host
             {
                 Type[] types;
                 try { types = Assembly.LoadFrom(dll).GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types; }  // a dependency is missing: keep what loaded
                 catch { continue; }
-                foreach (Type t in types)
+                foreach (Type t in types.Where(t => t != null))
                 {
                     var meta = t.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
