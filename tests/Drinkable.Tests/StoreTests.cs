@@ -60,6 +60,32 @@ namespace Drinkable.Tests
             finally { SodaConfig.Instance.PriceAlt.Entry.Value = 70; }
         }
 
+        [Fact]
+        public void AClientTakesTheHostsPriceSettingAndKeepsItsOwnFile()
+        {
+            Game.NewLobby();
+            var price = SodaConfig.Instance.PriceAlt.Entry;
+            CustomMessagingManager hostMessages = NetworkManager.Singleton.CustomMessagingManager;
+            try
+            {
+                price.Value = 45; // the host's file
+                int sent = hostMessages.Outbox.Count;
+                NetworkManager.Singleton.ConnectClient(2); // a client joins
+                var toClient = hostMessages.Outbox.Skip(sent).Where(m => m.ClientId == 2).ToList();
+
+                price.Value = 70; // this machine's own file, when it joins another host as client 2
+                NetworkManager.Singleton.StartClient(2);
+                StartOfRound.Instance.Start();
+                foreach (var m in toClient) NetworkManager.Singleton.CustomMessagingManager.HandIn(m.Name, 0, m.Data);
+
+                Terminal t = Terminal();
+                t.BeginUsingTerminal();
+                Assert.Contains("Total cost of items: $45.", t.Type("buy peach soda"));
+                Assert.Equal(70, price.Value);
+            }
+            finally { price.Value = 70; }
+        }
+
         [Theory]
         [InlineData("peach", 1)]        // the first word of its name
         [InlineData("peach-soda", 1)]   // its own keyword

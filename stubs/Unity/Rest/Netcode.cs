@@ -31,6 +31,11 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; } = new NetworkSpawnManager();
 
+        // A network manager woke; this machine started as a client; another client joined the host.
+        public static event Action<NetworkManager> OnInstantiated;
+        public event Action OnClientStarted;
+        public event Action<ulong> OnClientConnectedCallback;
+
         readonly List<ulong> connected = new List<ulong> { ServerClientId };
         // Every client id in the session: the server's, this machine's and the others'.
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
@@ -43,6 +48,7 @@ namespace Unity.Netcode
         void Awake()
         {
             if (Singleton == null) Singleton = this;
+            OnInstantiated?.Invoke(this);
         }
 
         void OnDestroy()
@@ -71,13 +77,16 @@ namespace Unity.Netcode
             connected.Add(ServerClientId);
             if (localClientId != ServerClientId) connected.Add(localClientId);
             CustomMessagingManager = new CustomMessagingManager(this);
+            OnClientStarted?.Invoke();
             return true;
         }
 
         // Stand-in: another client joins the session.
         public void ConnectClient(ulong id)
         {
-            if (!connected.Contains(id)) connected.Add(id);
+            if (connected.Contains(id)) return;
+            connected.Add(id);
+            OnClientConnectedCallback?.Invoke(id);
         }
 
         public void AddNetworkPrefab(GameObject prefab)
