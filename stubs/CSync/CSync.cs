@@ -121,7 +121,7 @@ namespace CSync.Lib
         {
             nm.OnClientConnectedCallback += id =>
             {
-                if (!nm.IsServer || id == nm.LocalClientId) return;
+                if (!nm.IsServer) return;
                 foreach (string name in configs.Keys) Send(nm, name, new[] { id });
             };
             nm.OnClientStarted += () =>
