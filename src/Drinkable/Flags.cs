@@ -2,7 +2,7 @@
  * Shares each player's active drink effects as a one-byte bit mask sent in a named network
  * message. Tick builds the local mask from Buffs and Party, stores it and sends it. The server
  * relays masks from clients to everyone, and every peer records the masks of other players.
- * Register clears the old state and must run before ticking.
+ * Register clears the old state, so the next Tick sends its mask, and must run before ticking.
  */
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -34,7 +34,7 @@ internal static class Flags
 	internal static void Register(CustomMessagingManager cmm)
 	{
 		byPlayer.Clear();
-		sent = 0;
+		sent = byte.MaxValue;
 		cmm.RegisterNamedMessageHandler(Msg, OnFlags);
 	}
 
@@ -52,7 +52,8 @@ internal static class Flags
 		}
 		byPlayer[me.playerClientId] = f;
 		// An unchanged mask is not sent again, except that a nonzero mask is resent every five
-		// seconds. A change back to 0 is sent only once.
+		// seconds. A change back to 0 is sent only once, and so is the first mask after Register,
+		// even an empty one, so a player who takes over a slot clears its old mask.
 		if (f == sent && (f == 0 || Time.time < nextSend)) return;
 		sent = f;
 		nextSend = Time.time + 5f;

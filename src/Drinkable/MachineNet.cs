@@ -472,6 +472,7 @@ internal sealed class MachineNet
     {
         claims.Clear();
         claimsDay = -1;
+        stockDay = -2;
         stockReady = false;
         Migration.Save(file);
         try

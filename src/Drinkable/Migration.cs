@@ -125,7 +125,7 @@ namespace Drinkable
             else if (!MovedSections.TryGetValue(oldBareSection, out sections)) return false;
 
             foreach (var def in cfg.Keys)
-                if (def.Key == key && Array.IndexOf(sections, def.Section) >= 0)
+                if (def.Key == key && Array.IndexOf(sections, Bare(def.Section)) >= 0)
                 {
                     cfg[def].SetSerializedValue(value);
                     return true;

@@ -34,6 +34,7 @@ internal static class SharpLight
             // A copy of the game's own night-vision light, keeping its
             // settings; any child lights of the copy are removed.
             if (player.nightVision == null) return; // not there yet, try again next frame
+            if (light != null) Object.Destroy(light.gameObject); // the previous player's copy goes
             // The copy shares the original's parent and keeps all of its settings.
             var go = Object.Instantiate(player.nightVision.gameObject, player.nightVision.transform.parent);
             go.name = "Drinkable Sharp Sight";

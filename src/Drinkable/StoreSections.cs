@@ -164,7 +164,7 @@ internal static class StoreSections
         foreach (Match m in matches)
         {
             string name = m.Groups["name"].Value;
-            bool isHidden = Find(hidden, name) != null;
+            bool isHidden = hidden.Contains(Find(hidden.Concat(sectionOf.Keys).ToList(), name));
             string section = isHidden ? null : SectionOfCell(name);
             // Copies the text between the previous match and this one, so only the matched lines
             // are moved or dropped.
@@ -266,7 +266,7 @@ internal static class StoreSections
             for (int i = itemsHeader + 1; i < itemsEnd; i++)
             {
                 string name = rows[i][0]?.ToString() ?? "";
-                if (Find(hidden, name) != null) continue;
+                if (hidden.Contains(Find(hidden.Concat(sectionOf.Keys).ToList(), name))) continue;
                 string section = SectionOfCell(name);
                 if (section != null) moved[section].Add(rows[i]);
                 else after.Add(rows[i]);

@@ -469,6 +469,7 @@ namespace DrinkableSoda
         {
             claims.Clear();
             claimsDay = -1;
+            stockDay = -2;
             stockReady = false;
             try
             {

@@ -145,7 +145,7 @@ internal static class StoreSections
         foreach (var m in matches)
         {
             var name = m.Groups["name"].Value;
-            var hide = Find(hidden, name) != null;
+            var hide = hidden.Contains(Find(hidden.Concat(consumables).ToList(), name));
             var consum = !hide && Separate && Find(consumables, name) != null;
             sb.Append(text, pos, m.Index - pos);
             pos = m.Index + m.Length;
@@ -236,7 +236,7 @@ internal static class StoreSections
             {
                 var row = rows[i];
                 var cell = row[0]?.ToString() ?? "";
-                if (Find(hidden, cell) != null) continue;                 // items the shop doesn't sell
+                if (hidden.Contains(Find(hidden.Concat(consumables).ToList(), cell))) continue; // items the shop doesn't sell
                 if (Separate && Find(consumables, cell) != null) moved.Add(row);
                 else keep.Add(row);
             }

@@ -106,6 +106,8 @@ namespace Drinkable.Tests
         public void LocalEffectsGoOutAsFlagsAndAreResentWhileOn()
         {
             Game.NewLobby();
+            byte[] none = Bytes(w => { w.WriteValueSafe(0UL); w.WriteValueSafe((byte)0); });
+            Assert.Equal(none, Messages.Outbox.Single(m => m.Name == FlagsMsg).Data); // clears what the slot's last player sent
             Lobby.Give(Lobby.Local, "Hush Soda", 0);
             InputSystem.Press("<Mouse>/leftButton");
             Engine.Run(3.4f);
@@ -129,6 +131,7 @@ namespace Drinkable.Tests
             var bug = new GameObject("Bug").AddComponent<HoarderBugAI>();
             bug.transform.position = other.transform.position + Vector3.forward * 12f;
             Vector3 before = bug.lastNoisePosition;
+            Messages.Outbox.Clear(); // our own empty mask went out at the start
 
             Messages.HandIn(FlagsMsg, 1, Bytes(w => { w.WriteValueSafe(1UL); w.WriteValueSafe(Flags.Silent); }));
             other.PlayFootstepServer();
