@@ -285,7 +285,7 @@ namespace Drinkable
             Try(h, typeof(HoarderBugAI), "DoAIInterval", typeof(Pals), null, null, "BugIntervalPostfix");
             Try(h, typeof(HoarderBugAI), "OnCollideWithPlayer", typeof(Pals), "BugBitePrefix", null);
             Try(h, typeof(PufferAI), "DoAIInterval", typeof(Pals), null, null, "LizardIntervalPostfix");
-            Batch2.Patch(h);
+            SodasBuff4.Patch(h);
         }
 
         internal static void Try(Harmony h, Type t, string method, Type host, string prefix, string finalizer, string postfix = null, int prefixPriority = -1, int postfixPriority = -1)
@@ -311,7 +311,7 @@ namespace Drinkable
             FizzJump.Tick(me);
             Flags.Tick(me);
             try { Lucky.Tick(me); } catch (Exception e) { BuffPatches.Once("lucky grab", e); }
-            try { Batch2.Tick(me); } catch (Exception e) { BuffPatches.Once("batch 2", e); }
+            try { SodasBuff4.Tick(me); } catch (Exception e) { BuffPatches.Once("batch 2", e); }
             Burp.Tick();
         }
     }

@@ -33,7 +33,7 @@ namespace Drinkable
             Flags.Register(mm);
             Burp.Register(mm);
             Lucky.Register(mm);
-            Batch2.Register(mm);
+            SodasBuff4.Register(mm);
             if (!nm.IsServer)
                 using (var w = new FastBufferWriter(4, Allocator.Temp))
                     mm.SendNamedMessage(SyncMsg, 0, w, NetworkDelivery.Reliable);

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Drinkable;
 
-internal static class Batch2
+internal static class SodasBuff4
 {
     private static SodaConfig C => SodaConfig.Instance;
 
@@ -23,13 +23,13 @@ internal static class Batch2
         NewDrinks.Try(h, typeof(EnemyAI), "MeetsStandardPlayerCollisionConditions", typeof(HotStuff), null, null, nameof(HotStuff.TouchPostfix));
         NewDrinks.Try(h, typeof(PlayerControllerB), "DamagePlayer", typeof(HotStuff), nameof(HotStuff.DamagePrefix), null);
         NewDrinks.Try(h, typeof(SandSpiderWebTrap), "OnTriggerEnter", typeof(HotStuff), nameof(HotStuff.WebPrefix), null);
-        NewDrinks.Try(h, typeof(HUDManager), "MeetsScanNodeRequirements", typeof(Batch2), nameof(ScanPrefix), nameof(ScanFinalizer));
-        NewDrinks.Try(h, typeof(HUDManager), "PingScan_performed", typeof(Batch2), null, null, nameof(WavePostfix));
-        NewDrinks.Try(h, typeof(HUDManager), "HoldInteractionFill", typeof(Batch2), nameof(HoldPrefix), null);
-        NewDrinks.Try(h, typeof(PlayerControllerB), "BeginGrabObject", typeof(Batch2), nameof(GrabPrefix), nameof(GrabFinalizer));
-        NewDrinks.Try(h, typeof(Turret), "CheckForPlayersInRange", typeof(Batch2), null, null, nameof(TurretPostfix));
-        NewDrinks.Try(h, typeof(Landmine), "OnTriggerEnter", typeof(Batch2), nameof(TrapPrefix), null);
-        NewDrinks.Try(h, typeof(SpikeRoofTrap), "OnTriggerStay", typeof(Batch2), nameof(TrapPrefix), null);
+        NewDrinks.Try(h, typeof(HUDManager), "MeetsScanNodeRequirements", typeof(SodasBuff4), nameof(ScanPrefix), nameof(ScanFinalizer));
+        NewDrinks.Try(h, typeof(HUDManager), "PingScan_performed", typeof(SodasBuff4), null, null, nameof(WavePostfix));
+        NewDrinks.Try(h, typeof(HUDManager), "HoldInteractionFill", typeof(SodasBuff4), nameof(HoldPrefix), null);
+        NewDrinks.Try(h, typeof(PlayerControllerB), "BeginGrabObject", typeof(SodasBuff4), nameof(GrabPrefix), nameof(GrabFinalizer));
+        NewDrinks.Try(h, typeof(Turret), "CheckForPlayersInRange", typeof(SodasBuff4), null, null, nameof(TurretPostfix));
+        NewDrinks.Try(h, typeof(Landmine), "OnTriggerEnter", typeof(SodasBuff4), nameof(TrapPrefix), null);
+        NewDrinks.Try(h, typeof(SpikeRoofTrap), "OnTriggerStay", typeof(SodasBuff4), nameof(TrapPrefix), null);
     }
 
     internal static void Tick(PlayerControllerB me)
