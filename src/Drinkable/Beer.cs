@@ -130,8 +130,8 @@ internal static class Beer
 
         bool local = NewDrinks.IsLocal(p);
         // The local player's state comes from his buffs, other players' from Flags.
-        bool drunk = local ? Buffs.Has(BuffKind.Drunk) : Flags.Has(p, 4);
-        bool tipsy = !drunk && (local ? Buffs.Has(BuffKind.Tipsy) : Flags.Has(p, 2));
+        bool drunk = local ? Buffs.Has(BuffKind.Drunk) : Flags.Has(p, Flags.Drunk);
+        bool tipsy = !drunk && (local ? Buffs.Has(BuffKind.Tipsy) : Flags.Has(p, Flags.Tipsy));
 
         var sound = SoundManager.Instance;
         int client = (int)p.playerClientId;

@@ -57,8 +57,7 @@ internal static class Buddies
                     nearBody = true;
             }
             // Carrying a body gives the stronger version.
-            var held = me.currentlyHeldObjectServer;
-            bool carrying = held is RagdollGrabbableObject;
+            bool carrying = me.currentlyHeldObjectServer is RagdollGrabbableObject;
 
             SetChill(nearCrew, crew);
             // Carrying a body is enough on its own, even with no body nearby; carrying gives tier

@@ -108,7 +108,7 @@ namespace Drinkable
         {
             // Adrenaline above tier 1 uses a tiered icon name capped at 4, so tier 6 asks for
             // "Adrenaline_4"; every other case asks for the enum name.
-            return Assets.Icon(b.kind == BuffKind.Adrenaline && b.tier > 1 ? "Adrenaline_" + Mathf.Min(b.tier, 4) : b.kind.ToString());
+            return Assets.Icon(b.kind == BuffKind.Adrenaline && b.tier > 1 ? "Adrenaline_" + Mathf.Min(b.tier, Kosher.MaxTier) : b.kind.ToString());
         }
 
         /// <summary>

@@ -348,17 +348,17 @@ internal static class Compass
         var stripRect = ((RectTransform)strip.transform);
         // The strip's centre is mapped into the layer's space and taken relative to the layer's
         // centre. This matches the markers' centred anchors.
-        var center = (Vector2)layer.InverseTransformPoint(stripRect.TransformPoint((Vector3)stripRect.rect.center)) - layer.rect.center;
-        float width = stripRect.rect.width;
+        var center = (Vector2)layer.InverseTransformPoint(stripRect.TransformPoint(stripRect.rect.center)) - layer.rect.center;
+        float stripWidth = stripRect.rect.width;
         // bearingU 0.5 lands at the strip's centre, and 0 or 1 land at its two ends.
-        m.root.anchoredPosition = new Vector2(center.x + (bearingU - 0.5f) * width, center.y);
+        m.root.anchoredPosition = new Vector2(center.x + (bearingU - 0.5f) * stripWidth, center.y);
 
         // Fade by where along the mask this landed; nothing outside it.
-        float width2 = Mathf.Max(1f, mask.rect.width);
+        float maskWidth = Mathf.Max(1f, mask.rect.width);
         // u is measured against the mask's width, not the strip's. With a strip 400 wide and a
         // mask 200 wide, bearingU 0.75 lands 100 right of centre and gives u = 1.0, where Fade
         // reaches 0.
-        float u = (m.root.anchoredPosition.x - center.x) / width2 + 0.5f;
+        float u = (m.root.anchoredPosition.x - center.x) / maskWidth + 0.5f;
         float alpha = u < 0f || u > 1f ? 0f : Fade(u);
         m.group.alpha = alpha;
 

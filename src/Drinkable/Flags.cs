@@ -69,7 +69,7 @@ internal static class Flags
 		w.WriteValueSafe(flags);
 		// A client sends only to the server (id 0), which relays the message on.
 		if (net.IsServer) net.CustomMessagingManager.SendNamedMessageToAll(Msg, w, NetworkDelivery.Reliable);
-		else net.CustomMessagingManager.SendNamedMessage(Msg, 0UL, w, NetworkDelivery.Reliable);
+		else net.CustomMessagingManager.SendNamedMessage(Msg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
 	}
 
 	private static void OnFlags(ulong sender, FastBufferReader r)

@@ -296,8 +296,7 @@ internal static class Lucky
 
     internal static void KeepNoReroll(EnemyAI bracken)
     {
-        // The casts select Unity's object equality.
-        if ((UnityEngine.Object)bracken == (UnityEngine.Object)noReroll)
+        if (bracken == noReroll)
             noRerollUntil = Time.time + 2f;
     }
 

@@ -196,8 +196,7 @@ namespace Drinkable {
         }
 
         static Material Lit(Color c, float smooth = 0.35f) {
-            var co = c;
-            var key = "L" + co + smooth;
+            var key = "L" + c + smooth;
             // A destroyed Unity material compares equal to null, so a stale cache entry is rebuilt
             // instead of returned.
             if (mats.TryGetValue(key, out var m) && m != null) return m;
@@ -228,8 +227,7 @@ namespace Drinkable {
         /// HDRP/Unlit it falls back to a lit material of the same colour.
         /// </summary>
         static Material Glow(Color c) {
-            var co = c;
-            var key = "G" + co;
+            var key = "G" + c;
             if (mats.TryGetValue(key, out var m) && m != null) return m;
             var shader = Shader.Find("HDRP/Unlit");
             if (shader == null) return Lit(c);

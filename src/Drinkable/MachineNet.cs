@@ -161,10 +161,10 @@ internal sealed class MachineNet
             string file = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.currentSaveFileName : null;
             // Runs Migration.Save on the file before reading its keys, as Load does.
             Migration.Save(file);
-            // A stored marker below 2, the PlacedVersion written by MarkAutoPlaced, counts as not
+            // A stored marker below PlacedVersion, which MarkAutoPlaced writes, counts as not
             // placed.
             return !string.IsNullOrEmpty(file) && ES3.KeyExists(PlacedKey, file) &&
-                   ES3.Load<int>(PlacedKey, file, 0) >= 2;
+                   ES3.Load<int>(PlacedKey, file, 0) >= PlacedVersion;
         }
         catch { return false; }
     }
@@ -181,7 +181,7 @@ internal sealed class MachineNet
     }
 
     /// <summary>
-    /// Must stay in step with the literal 2 checked in AutoPlacedBefore.
+    /// AutoPlacedBefore counts a stored marker below it as not placed.
     /// </summary>
     private const int PlacedVersion = 2;
 
@@ -455,7 +455,7 @@ internal sealed class MachineNet
 
     // ---------------- claims + stock persistence ----------------
 
-    private readonly int[] stock = new int[10];
+    private readonly int[] stock = new int[VendingMachine.ButtonCount];
     /// <summary>
     /// -2 never matches any day or the unset claimsDay of -1.
     /// </summary>
@@ -584,7 +584,7 @@ internal sealed class MachineNet
         foreach (var kv in claims) { w.WriteValueSafe(kv.Key, false); n = kv.Value; w.WriteValueSafe(in n); }
         // the current stock too, so clients can mark sold-out buttons
         n = stock.Length; w.WriteValueSafe(in n);
-        foreach (int s in stock) { int v = s; w.WriteValueSafe(in v); }
+        foreach (int s in stock) w.WriteValueSafe(in s);
     }
 
     private void SendClaims(ulong? to = null)

@@ -228,8 +228,7 @@ namespace Drinkable
         static string Bare(string section)
         {
             int dot = section.IndexOf(". ", StringComparison.Ordinal);
-            int n;
-            return dot > 0 && int.TryParse(section.Substring(0, dot), out n) ? section.Substring(dot + 2) : section;
+            return dot > 0 && int.TryParse(section.Substring(0, dot), out _) ? section.Substring(dot + 2) : section;
         }
 
         // Save files already moved this session

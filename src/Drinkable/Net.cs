@@ -36,7 +36,7 @@ namespace Drinkable
             SodasBuff4.Register(mm);
             if (!nm.IsServer)
                 using (var w = new FastBufferWriter(4, Allocator.Temp))
-                    mm.SendNamedMessage(SyncMsg, 0, w, NetworkDelivery.Reliable);
+                    mm.SendNamedMessage(SyncMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
         }
 
         // the drinker already played the drink locally; the other players play its sound
@@ -49,7 +49,7 @@ namespace Drinkable
                 w.WriteValueSafe(nm.LocalClientId);
                 w.WriteValueSafe(item.NetworkObjectId);
                 if (nm.IsServer) nm.CustomMessagingManager.SendNamedMessageToAll(DrinkMsg, w, NetworkDelivery.Reliable);
-                else nm.CustomMessagingManager.SendNamedMessage(DrinkMsg, 0, w, NetworkDelivery.Reliable);
+                else nm.CustomMessagingManager.SendNamedMessage(DrinkMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
 
@@ -85,12 +85,12 @@ namespace Drinkable
             Apply(item, used, value);
             using (var w = new FastBufferWriter(32, Allocator.Temp))
             {
-                var one = 1; w.WriteValueSafe(one);
+                w.WriteValueSafe(1);
                 w.WriteValueSafe(item.NetworkObjectId);
                 w.WriteValueSafe(used);
                 w.WriteValueSafe(value);
                 if (nm.IsServer) nm.CustomMessagingManager.SendNamedMessageToAll(StateMsg, w, NetworkDelivery.Reliable);
-                else nm.CustomMessagingManager.SendNamedMessage(StateMsg, 0, w, NetworkDelivery.Reliable);
+                else nm.CustomMessagingManager.SendNamedMessage(StateMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
 
@@ -144,7 +144,7 @@ namespace Drinkable
                 }
                 using (var w = new FastBufferWriter(16 + list.Count * 16, Allocator.Temp))
                 {
-                    var n = list.Count; w.WriteValueSafe(n);
+                    w.WriteValueSafe(list.Count);
                     foreach (var d in list)
                     {
                         w.WriteValueSafe(d.item.NetworkObjectId); w.WriteValueSafe(d.used); w.WriteValueSafe(d.item.scrapValue);

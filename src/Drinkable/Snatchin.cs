@@ -58,8 +58,7 @@ internal static class Snatchin
             object shared = sharedType
                 ?.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static)
                 ?.GetValue(null);
-            object result = sharedType?.GetProperty("BindedDrags")?.GetValue(shared);
-            drags = result as IDictionary;
+            drags = sharedType?.GetProperty("BindedDrags")?.GetValue(shared) as IDictionary;
             stunHandler = assembly.GetType("SnatchinBracken.Patches.BrackenAIPatch")
                 ?.GetMethod("SetEnemyStunnedPrefix", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
             // Both pieces are needed; with either missing, drags is nulled so Present reports

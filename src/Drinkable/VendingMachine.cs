@@ -701,8 +701,7 @@ namespace Drinkable
                 Vector3 where = dispensePoint != null ? dispensePoint.position : transform.position + transform.forward + Vector3.up * 0.4f;
                 // Parented to the ship's elevator transform and flagged as in the ship, with no
                 // scrap value and no fall time.
-                var obj = UnityEngine.Object.Instantiate(item.spawnPrefab, where, Quaternion.identity, start.elevatorTransform);
-                GrabbableObject grab = obj.GetComponent<GrabbableObject>();
+                GrabbableObject grab = UnityEngine.Object.Instantiate(item.spawnPrefab, where, Quaternion.identity, start.elevatorTransform).GetComponent<GrabbableObject>();
                 grab.fallTime = 0f;
                 grab.scrapValue = 0;
                 grab.isInElevator = true;
