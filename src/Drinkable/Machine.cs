@@ -318,22 +318,22 @@ namespace Drinkable {
         /// </summary>
         static MachineModel BuildOwn(Transform root, MachineKind kind) {
             var model = new MachineModel();
-            const float hw = MachineModel.Width, ch = MachineModel.Height, cd = MachineModel.Depth;
+            const float cw = MachineModel.Width, ch = MachineModel.Height, cd = MachineModel.Depth;
             float front = cd * 0.5f - 0.04f;
             var body = Tex("Body", 0.25f);
             var plastic = Lit(C("#1c1d20"), 0.3f); // the cabinet's black housing
             var stripPaint = Lit(C("#8d9096"), 0.55f);
-            var brass = Lit(kind.Stripe, 0.35f);
-            Box(root, "Body", new Vector3(0, ch * 0.5f, -0.02f), new Vector3(hw, ch, cd - 0.04f), body);
-            Box(root, "Base", new Vector3(0, 0.05f, 0), new Vector3(hw + 0.02f, 0.1f, cd), plastic);
-            Box(root, "Top", new Vector3(0, ch - 0.02f, 0), new Vector3(hw + 0.02f, 0.04f, cd), plastic);
-            Box(root, "SignFrame", new Vector3(0, 2.51f, front + 0.01f), new Vector3(hw - 0.04f, 0.36f, 0.02f), plastic);
-            Picture(root, "Sign", new Vector3(0, 2.51f, front + 0.022f), new Vector2(hw - 0.1f, 0.3f)
+            var stripe = Lit(kind.Stripe, 0.35f);
+            Box(root, "Body", new Vector3(0, ch * 0.5f, -0.02f), new Vector3(cw, ch, cd - 0.04f), body);
+            Box(root, "Base", new Vector3(0, 0.05f, 0), new Vector3(cw + 0.02f, 0.1f, cd), plastic);
+            Box(root, "Top", new Vector3(0, ch - 0.02f, 0), new Vector3(cw + 0.02f, 0.04f, cd), plastic);
+            Box(root, "SignFrame", new Vector3(0, 2.51f, front + 0.01f), new Vector3(cw - 0.04f, 0.36f, 0.02f), plastic);
+            Picture(root, "Sign", new Vector3(0, 2.51f, front + 0.022f), new Vector2(cw - 0.1f, 0.3f)
                 , Tex("Sign" + kind.Tex, 0.3f, glow: true));
             // the button panel on the right, the poster filling the rest of the width
-            float panelX = hw * 0.5f - 0.05f - 0.14f;
-            float posterX = (-hw * 0.5f + 0.06f + panelX - 0.14f - 0.04f) * 0.5f;
-            float posterW = panelX - 0.14f - 0.04f - (-hw * 0.5f + 0.06f);
+            float panelX = cw * 0.5f - 0.05f - 0.14f;
+            float posterX = (-cw * 0.5f + 0.06f + panelX - 0.14f - 0.04f) * 0.5f;
+            float posterW = panelX - 0.14f - 0.04f - (-cw * 0.5f + 0.06f);
             Box(root, "PosterFrame", new Vector3(posterX, 1.565f, front + 0.01f)
                 , new Vector3(posterW + 0.05f, 1.43f + 0.05f, 0.02f), plastic);
             Picture(root, "Poster", new Vector3(posterX, 1.565f, front + 0.022f), new Vector2(posterW, 1.43f)
@@ -347,24 +347,24 @@ namespace Drinkable {
             model.ledOn = Glow(C("#4dff6a"));
             model.ledRed = Glow(C("#ff3a2e"));
             // Panel height: the panel is centred at 1.565, so its bottom is at 0.85, and 0.85 +
-            // v*n turns a texture v into a local height.
-            float n = 1.43f;
+            // v*panelHeight turns a texture v into a local height.
+            float panelHeight = 1.43f;
             for (int i = 0; i < Buttons; i++) {
                 float v = PanelFirst - i * PanelStep;
                 // Because the quad is turned 180°, u = 0 lies at the panel's +X edge, so the lamp
                 // x is panelX + 0.14 - u*0.28 ≈ 0.337. Row 0 sits at 0.85 + 0.845*1.43 ≈ 2.058.
-                var lamp = Box(root, "Lamp" + i, new Vector3(panelX + 0.14f - PanelLampU * 0.28f, 0.85f + v * n, front + 0.03f)
+                var lamp = Box(root, "Lamp" + i, new Vector3(panelX + 0.14f - PanelLampU * 0.28f, 0.85f + v * panelHeight, front + 0.03f)
                     , new Vector3(0.036f, 0.036f, 0.012f), model.ledOff);
                 model.leds.Add(lamp.GetComponent<Renderer>());
                 // Each hit box is 0.083*1.43 ≈ 0.119 tall, the same as the row pitch, so
                 // neighbouring rows touch without overlapping.
-                model.buttonRects.Add(new Bounds(new Vector3(panelX, 0.85f + v * n, front + 0.02f)
-                    , new Vector3(0.27f, Mathf.Min(0.08f, PanelStep) * n, 0.04f)));
+                model.buttonRects.Add(new Bounds(new Vector3(panelX, 0.85f + v * panelHeight, front + 0.02f)
+                    , new Vector3(0.27f, Mathf.Min(0.08f, PanelStep) * panelHeight, 0.04f)));
             }
             // Centred at v 0.94, which is about y 2.194, and made 92% of the band's height. It is
             // null when no font is found, so users of display must allow for that.
-            model.display = Display(root, new Vector3(panelX, 0.85f + (PanelDisplay0 + PanelDisplay1) * 0.5f * n, front + 0.026f)
-                , new Vector2(0.2f, (PanelDisplay1 - PanelDisplay0) * n * 0.92f));
+            model.display = Display(root, new Vector3(panelX, 0.85f + (PanelDisplay0 + PanelDisplay1) * 0.5f * panelHeight, front + 0.026f)
+                , new Vector2(0.2f, (PanelDisplay1 - PanelDisplay0) * panelHeight * 0.92f));
             model.buttons = new Bounds(new Vector3(panelX, 1.565f, front + 0.02f), new Vector3(0.28f, 1.43f, 0.04f));
             // The coin picture sits under the panel, from y 0.55 to 0.8.
             Picture(root, "Coin", new Vector3(panelX, 0.675f, front + 0.012f), new Vector2(0.28f, 0.25f)
@@ -381,8 +381,8 @@ namespace Drinkable {
             Box(hinge, "FlapBack", new Vector3(0, 0.15f, -0.006f), new Vector3(0.6f, 0.3f, 0.008f), Lit(C("#55585e"), 0.4f));
             model.flap = hinge;
             // Full-width band at 0.79, just below the panel's bottom at 0.85.
-            Box(root, "Stripe", new Vector3(0, 0.79f, front + 0.008f), new Vector3(hw, 0.03f, 0.016f)
-                , brass);
+            Box(root, "Stripe", new Vector3(0, 0.79f, front + 0.008f), new Vector3(cw, 0.03f, 0.016f)
+                , stripe);
             model.dispense = new Vector3(posterX, 0.45f, cd * 0.5f + 0.42f);
             return model;
         }

@@ -78,10 +78,10 @@ namespace Drinkable
                 foreach (Vector2 spot in Spots)
                 {
                     // The way out of the back of the machine, and along it to the side, in world terms.
-                    Vector3 out_ = ship.TransformDirection(new Vector3(0f, 0f, spot.y)).normalized;
+                    Vector3 outward = ship.TransformDirection(new Vector3(0f, 0f, spot.y)).normalized;
                     Vector3 along = ship.TransformDirection(Vector3.right).normalized;
 
-                    Vector3 knee = ship.TransformPoint(new Vector3(spot.x, ChestY, RoomMidZ));
+                    Vector3 rayOrigin = ship.TransformPoint(new Vector3(spot.x, ChestY, RoomMidZ));
 
                     // The closest wall across the machine's width, at two heights.
                     float depth = float.MaxValue;
@@ -93,7 +93,7 @@ namespace Drinkable
                     {
                         foreach (float above in new[] { -0.5f, 0.6f })
                         {
-                            if (Physics.Raycast(knee + along * side + Vector3.up * above, out_, out RaycastHit hit, 6f, WallMask, QueryTriggerInteraction.Ignore))
+                            if (Physics.Raycast(rayOrigin + along * side + Vector3.up * above, outward, out RaycastHit hit, 6f, WallMask, QueryTriggerInteraction.Ignore))
                             {
                                 depth = Mathf.Min(depth, hit.collider.GetComponentInParent<VendingMachine>() != null ? 0f : hit.distance);
                             }
@@ -110,7 +110,7 @@ namespace Drinkable
                     }
 
                     // The machine goes with its back just off that wall, and stands on whatever is there.
-                    if (!Physics.Raycast(knee + out_ * (depth - 0.04f - size.z * 0.5f) + Vector3.up * 0.5f, Vector3.down, out RaycastHit floor, 3f, WallMask, QueryTriggerInteraction.Ignore))
+                    if (!Physics.Raycast(rayOrigin + outward * (depth - 0.04f - size.z * 0.5f) + Vector3.up * 0.5f, Vector3.down, out RaycastHit floor, 3f, WallMask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
@@ -120,8 +120,8 @@ namespace Drinkable
                     // the wall. The centre is then raised half the height plus 2 cm above the
                     // floor hit.
                     Vector3 position = floor.point + Vector3.up * (size.y * 0.5f + 0.02f);
-                    // The machine faces back into the room, the opposite way to out_.
-                    float facing = Quaternion.LookRotation(-out_, Vector3.up).eulerAngles.y;
+                    // The machine faces back into the room, the opposite way to outward.
+                    float facing = Quaternion.LookRotation(-outward, Vector3.up).eulerAngles.y;
 
                     // The fallback is recorded before the box check, so the first spot with room
                     // and floor is kept even if it turns out to be blocked.

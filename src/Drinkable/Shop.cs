@@ -21,15 +21,15 @@ namespace Drinkable {
     [HarmonyPatch(typeof(Terminal))]
     internal static class Shop {
         /// <summary>
-        /// One drink's store pieces: node1 is the confirm/deny screen, node2 the order-placed
-        /// screen, and noun links the keyword to node1 under "buy".
+        /// One drink's store pieces: confirmNode is the confirm/deny screen, orderNode the
+        /// order-placed screen, and noun links the keyword to confirmNode under "buy".
         /// </summary>
         internal class Entry {
             public DrinkDef def;
             public Item item;
             public TerminalKeyword keyword;
-            public TerminalNode node1;
-            public TerminalNode node2;
+            public TerminalNode confirmNode;
+            public TerminalNode orderNode;
             public CompatibleNoun noun;
         }
 
@@ -114,41 +114,41 @@ namespace Drinkable {
                 // reuse an existing buy noun for this keyword if there is one
                 e.noun = buyKeyword.compatibleNouns.FirstOrDefault(n => n.noun == e.keyword);
                 if (e.noun != null) {
-                    e.node1 = e.noun.result;
+                    e.confirmNode = e.noun.result;
                     // Assumes option 0 of a reused confirmation node is the confirm path.
-                    e.node2 = e.node1.terminalOptions[0].result;
+                    e.orderNode = e.confirmNode.terminalOptions[0].result;
                 } else {
-                    e.node2 = ScriptableObject.CreateInstance<TerminalNode>();
-                    e.node2.name = "Drinkable_" + word + "_2";
+                    e.orderNode = ScriptableObject.CreateInstance<TerminalNode>();
+                    e.orderNode.name = "Drinkable_" + word + "_2";
                     // The bracketed tokens are left for the terminal to fill in.
-                    e.node2.displayText = "Ordered [variableAmount] " + def.itemName + "."
+                    e.orderNode.displayText = "Ordered [variableAmount] " + def.itemName + "."
                         + " Your new balance is [playerCredits].\n\n"
                         + "Our contractors enjoy fast, free shipping while on the job! Any purchased items will arrive "
                         + "hourly at your approximate location.\n\n";
-                    e.node2.clearPreviousText = true;
-                    e.node2.maxCharactersToType = 15;
-                    e.node1 = ScriptableObject.CreateInstance<TerminalNode>();
-                    e.node1.name = "Drinkable_" + word + "_1";
-                    e.node1.displayText = "You have requested to order " + def.itemName
+                    e.orderNode.clearPreviousText = true;
+                    e.orderNode.maxCharactersToType = 15;
+                    e.confirmNode = ScriptableObject.CreateInstance<TerminalNode>();
+                    e.confirmNode.name = "Drinkable_" + word + "_1";
+                    e.confirmNode.displayText = "You have requested to order " + def.itemName
                         + ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\n"
                         + "Please CONFIRM or DENY.\n\n";
-                    e.node1.clearPreviousText = true;
-                    e.node1.maxCharactersToType = 35;
-                    e.node1.isConfirmationNode = true;
-                    e.node1.overrideOptions = true; // confirm/deny only — no quantity matrix
-                    e.node1.terminalOptions = new[] {
-                        new CompatibleNoun(confirmWord, e.node2),
+                    e.confirmNode.clearPreviousText = true;
+                    e.confirmNode.maxCharactersToType = 35;
+                    e.confirmNode.isConfirmationNode = true;
+                    e.confirmNode.overrideOptions = true; // confirm/deny only — no quantity matrix
+                    e.confirmNode.terminalOptions = new[] {
+                        new CompatibleNoun(confirmWord, e.orderNode),
                         new CompatibleNoun(denyWord, deny) };
                     // The noun is not attached to "buy" here; Refresh attaches it only while the
                     // drink is sold.
-                    e.noun = new CompatibleNoun(e.keyword, e.node1);
+                    e.noun = new CompatibleNoun(e.keyword, e.confirmNode);
                 }
                 // Set on reused nodes as well, since the item's index can differ from one
                 // registration to the next.
-                e.node1.buyItemIndex = idx;
-                e.node2.buyItemIndex = idx;
-                e.node2.isConfirmationNode = false;
-                e.node2.playSyncedClip = 0;
+                e.confirmNode.buyItemIndex = idx;
+                e.orderNode.buyItemIndex = idx;
+                e.orderNode.isConfirmationNode = false;
+                e.orderNode.playSyncedClip = 0;
                 entries.Add(e);
             }
             // Written back so the parser sees the new keywords.
@@ -177,8 +177,8 @@ namespace Drinkable {
             foreach (var e in entries) {
                 var cost = Mathf.Max(1, e.def.price());
                 e.item.creditsWorth = cost;
-                e.node1.itemCost = cost;
-                e.node2.itemCost = cost;
+                e.confirmNode.itemCost = cost;
+                e.orderNode.itemCost = cost;
                 // The Contains check keeps a noun from being added twice across repeated calls.
                 var has = nouns.Contains(e.noun);
                 if (Sold(e) && !has) nouns.Add(e.noun);
@@ -241,8 +241,8 @@ namespace Drinkable {
                         // 25, clamped to 10, and no digits gives 1.
                         var num = Regex.Match(sb.ToString(), @"\d+").Value;
                         __instance.playerDefinedAmount = string.IsNullOrWhiteSpace(num) ? 1 : Mathf.Clamp(int.Parse(num), 0, 10);
-                        __result = e.node1;
-                        // Returning false skips the game's parser and shows node1 as the result.
+                        __result = e.confirmNode;
+                        // Returning false skips the game's parser and shows confirmNode as the result.
                         return false;
                     }
                 }

@@ -158,7 +158,7 @@ internal static class StoreSections
         if (matches.Count == 0) return text;
 
         var moved = Order.ToDictionary(o => o, _ => new List<string>());
-        int firstSodaOldIndex = -1;
+        int storeItemsEnd = -1;
         var sb = new System.Text.StringBuilder();
         int last = 0;
         foreach (Match m in matches)
@@ -177,7 +177,7 @@ internal static class StoreSections
                 sb.Append(m.Value);
                 // Records where the last store item line ends in the new text. The position stays
                 // valid because nothing is inserted before the loop finishes.
-                if (IsStoreItem(name)) firstSodaOldIndex = sb.Length;
+                if (IsStoreItem(name)) storeItemsEnd = sb.Length;
             }
         }
         sb.Append(text, last, text.Length - last);
@@ -189,8 +189,8 @@ internal static class StoreSections
             // With a Flashlight line, then a Cola line, then a SHIP UPGRADES block, Cola is
             // removed and "DRINKS:" plus its line is inserted right after Flashlight, before the
             // upgrades. If no store item line exists, the section goes after all the text.
-            if (firstSodaOldIndex < 0) firstSodaOldIndex = sb.Length;
-            sb.Insert(firstSodaOldIndex, extra);
+            if (storeItemsEnd < 0) storeItemsEnd = sb.Length;
+            sb.Insert(storeItemsEnd, extra);
         }
         return sb.ToString();
     }

@@ -729,9 +729,9 @@ namespace Drinkable
             yield return null; // let StartOfRound count its unlockables
             var start = StartOfRound.Instance;
             if (start == null || placeable == null || placeable.unlockableID < 0) { yield break; }
-            UnlockableItem decor = start.unlockablesList.unlockables[placeable.unlockableID];
-            if (decor.inStorage) { yield break; }
-            if (Net.AutoPlacedBefore()) { if (decor.hasBeenMoved || decor.placedPosition != Vector3.zero) { yield break; } }
+            UnlockableItem unlockable = start.unlockablesList.unlockables[placeable.unlockableID];
+            if (unlockable.inStorage) { yield break; }
+            if (Net.AutoPlacedBefore()) { if (unlockable.hasBeenMoved || unlockable.placedPosition != Vector3.zero) { yield break; } }
             Vector3 position;
             float angle;
             if (!MachinePlacement.TryFind(this, out position, out angle)) { Plugin.Log.LogInfo(Kind.Name + ": no free spot found, it stays where it spawned (press B to move it)."); yield break; }
