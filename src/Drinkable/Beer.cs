@@ -135,7 +135,7 @@ internal static class Beer
 
         var sound = SoundManager.Instance;
         int client = (int)p.playerClientId;
-        bool voicePitch = sound != null && sound.playerVoicePitchTargets != null
+        bool canSetPitch = sound != null && sound.playerVoicePitchTargets != null
             && client < sound.playerVoicePitchTargets.Length;
 
         // Another player's drunk voice carries farther; tipsy by half as much.
@@ -149,12 +149,12 @@ internal static class Beer
         if (!drunk && !tipsy)
         {
             nextHiccup.Remove(p.playerClientId);
-            if (lowered.Remove(p.playerClientId) && voicePitch)
+            if (lowered.Remove(p.playerClientId) && canSetPitch)
                 sound.playerVoicePitchTargets[client] = 1f;
             return;
         }
 
-        if (voicePitch)
+        if (canSetPitch)
         {
             // Set on every call while drinking: 0.82 drunk, 0.9 tipsy.
             sound.playerVoicePitchTargets[client] = drunk ? 0.82f : 0.9f;
@@ -203,14 +203,14 @@ internal static class Beer
 
         // Scaling always starts from the stored originals, so repeated calls don't compound; e.g.
         // 2 and 50 with k 1.5 give 3 and 75.
-        bool first = voiceBase.TryGetValue(source, out var b);
+        bool stored = voiceBase.TryGetValue(source, out var b);
         if (k <= 1.001f)
         {
             // Factors up to 1.001 count as 1: the originals are put back and forgotten.
-            if (first) { source.minDistance = b.x; source.maxDistance = b.y; voiceBase.Remove(source); }
+            if (stored) { source.minDistance = b.x; source.maxDistance = b.y; voiceBase.Remove(source); }
             return;
         }
-        if (!first) { b = new Vector2(source.minDistance, source.maxDistance); voiceBase[source] = b; }
+        if (!stored) { b = new Vector2(source.minDistance, source.maxDistance); voiceBase[source] = b; }
         source.maxDistance = b.y * k;
         // A custom rolloff curve only needs maxDistance moved.
         if (source.rolloffMode != AudioRolloffMode.Custom)

@@ -115,13 +115,13 @@ internal static class Buddies
     /// True when any single part is in range, so a scattered body counts if any piece is near; the
     /// root position is checked last.
     /// </summary>
-    private static bool BodyNear(DeadBodyInfo body, Vector3 me, float r2)
+    private static bool BodyNear(DeadBodyInfo body, Vector3 from, float r2)
     {
         if (body.bodyParts != null)
             foreach (var r in body.bodyParts)
-                if (r != null && (r.position - me).sqrMagnitude <= r2)
+                if (r != null && (r.position - from).sqrMagnitude <= r2)
                     return true;
-        return (body.transform.position - me).sqrMagnitude <= r2;
+        return (body.transform.position - from).sqrMagnitude <= r2;
     }
 
     private static void SetChill(bool near, Buff crew)

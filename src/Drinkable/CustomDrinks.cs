@@ -65,9 +65,9 @@ namespace Drinkable
                 GameObject red = null;
                 foreach (var np in nm.NetworkConfig.Prefabs.Prefabs)
                 {
-                    var go = np?.Prefab?.GetComponent<GrabbableObject>();
+                    var grabbable = np?.Prefab?.GetComponent<GrabbableObject>();
                     // The source prefab is found by its item name.
-                    if (go != null && go.itemProperties != null && go.itemProperties.itemName == "Red soda")
+                    if (grabbable != null && grabbable.itemProperties != null && grabbable.itemProperties.itemName == "Red soda")
                     { red = np.Prefab; break; }
                 }
                 if (red == null)
@@ -84,8 +84,8 @@ namespace Drinkable
                 // This changes the icon on the game's own soda item as well.
                 if (redIcon != null) baseItem.itemIcon = redIcon;
 
-                var mat = red.GetComponentInChildren<Renderer>(true);
-                if (mat != null && mat.sharedMaterial != null) BaseMaterial = mat.sharedMaterial;
+                var sodaRenderer = red.GetComponentInChildren<Renderer>(true);
+                if (sodaRenderer != null && sodaRenderer.sharedMaterial != null) BaseMaterial = sodaRenderer.sharedMaterial;
 
                 holder = new GameObject("DrinkablePrefabs");
                 holder.SetActive(false);

@@ -224,12 +224,12 @@ namespace Drinkable
             for (int i = 0; i < MaxMarks; i++)
             {
                 Mark mark = new Mark();
-                GameObject item = new GameObject("Mark" + i, typeof(RectTransform));
-                item.layer = root.layer;
-                item.transform.SetParent(layer, false);
-                mark.root = (RectTransform)item.transform;
+                GameObject markObject = new GameObject("Mark" + i, typeof(RectTransform));
+                markObject.layer = root.layer;
+                markObject.transform.SetParent(layer, false);
+                mark.root = (RectTransform)markObject.transform;
                 mark.root.sizeDelta = new Vector2(scan * 0.32f, scan * 0.32f);
-                mark.group = item.AddComponent<CanvasGroup>();
+                mark.group = markObject.AddComponent<CanvasGroup>();
                 mark.group.blocksRaycasts = false;
 
                 GameObject icon = new GameObject("Icon", typeof(RectTransform));
@@ -260,7 +260,7 @@ namespace Drinkable
                 label.anchoredPosition = new Vector2(0f, -scan * 0.32f);
 
                 // Every mark starts hidden until Tick has a visible target for it.
-                item.SetActive(false);
+                markObject.SetActive(false);
                 marks.Add(mark);
             }
             return true;

@@ -118,10 +118,10 @@ internal static class Effects
         float carry = b != null ? b.healLeft : 0f; // a second swig keeps what is left of the first
         // The leftover healing is read before Add and written onto the buff Add returns. With 10
         // left over and a new swig of 25, the buff ends up holding 35.
-        Buff had = Buffs.Add(kind, seconds);
-        if (had != null)
+        Buff added = Buffs.Add(kind, seconds);
+        if (added != null)
         {
-            had.healLeft = carry + hp;
+            added.healLeft = carry + hp;
         }
     }
 

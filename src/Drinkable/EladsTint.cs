@@ -213,19 +213,19 @@ internal static class EladsTint
             bool mend = Buffs.Has(BuffKind.SugarMend);
             // Health is tinted only when the health-tint setting is on and SugarMend or
             // Equivalence is active; SugarMend's colour wins when both are.
-            bool eq = c.TintHealth.Value && (mend || Buffs.Has(BuffKind.Equivalence));
-            if (eq)
+            bool tintHealth = c.TintHealth.Value && (mend || Buffs.Has(BuffKind.Equivalence));
+            if (tintHealth)
             {
                 healthColor = Color.Lerp(healthColor, BuffInfo.Color(mend ? BuffKind.SugarMend : BuffKind.Equivalence), 4f * dt);
             }
 
-            healthAmount = Mathf.MoveTowards(healthAmount, eq ? 1f : 0f, 2f * dt);
+            healthAmount = Mathf.MoveTowards(healthAmount, tintHealth ? 1f : 0f, 2f * dt);
             // With the second plugin loaded, the base is whatever colour it set this frame;
             // otherwise it is the colour saved on the first frame of this HUD instance.
-            Color target = tzpPlus ? health.color : originalHealth;
+            Color baseColor = tzpPlus ? health.color : originalHealth;
             // This is written on every call, so at a fade of zero the bar returns exactly to its
             // base colour.
-            health.color = Color.Lerp(target, healthColor, healthAmount);
+            health.color = Color.Lerp(baseColor, healthColor, healthAmount);
             if (healthAmount > 0f && healthGroup != null)
             {
                 CanvasGroup group = healthGroup.GetValue(__instance) as CanvasGroup;

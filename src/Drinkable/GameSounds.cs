@@ -91,20 +91,20 @@ internal static class GameSounds
 		if (found != null && found.TryGetComponent(out AudioSource ours)) return ours;
 		var child = new GameObject("DrinkableSounds");
 		child.transform.SetParent(parent.transform, false);
-		var a = child.AddComponent<AudioSource>();
-		a.playOnAwake = false;
+		var source = child.AddComponent<AudioSource>();
+		source.playOnAwake = false;
 		// The mixer, spatial and rolloff settings are copied so drink sounds carry like the
 		// player's own audio. Doppler is turned off.
-		a.outputAudioMixerGroup = parent.outputAudioMixerGroup;
-		a.spatialBlend = parent.spatialBlend;
-		a.rolloffMode = parent.rolloffMode;
+		source.outputAudioMixerGroup = parent.outputAudioMixerGroup;
+		source.spatialBlend = parent.spatialBlend;
+		source.rolloffMode = parent.rolloffMode;
 		if (parent.rolloffMode == AudioRolloffMode.Custom)
-			a.SetCustomCurve(AudioSourceCurveType.CustomRolloff, parent.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
-		a.minDistance = parent.minDistance;
-		a.maxDistance = parent.maxDistance;
-		a.dopplerLevel = 0f;
-		a.spread = parent.spread;
-		a.volume = 1f;
-		return a;
+			source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, parent.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
+		source.minDistance = parent.minDistance;
+		source.maxDistance = parent.maxDistance;
+		source.dopplerLevel = 0f;
+		source.spread = parent.spread;
+		source.volume = 1f;
+		return source;
 	}
 }

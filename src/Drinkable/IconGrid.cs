@@ -126,7 +126,7 @@ internal static class IconGrid
 
         // The first line holds what fits beside the icons already there; the
         // rest wrap into further lines, starting back under the first icon.
-        int boosts = Mathf.Max(1, PerLine - conditions - neighbours);
+        int firstLine = Mathf.Max(1, PerLine - conditions - neighbours);
 
         while (slots.Count < shown.Count) slots.Add(MakeSlot(slots.Count));
         // MakeSlot first adds one slot for each missing index. Slots past shown.Count are
@@ -144,9 +144,9 @@ internal static class IconGrid
 
             // Wrapped lines go back to the left edge; the offset is divided by
             // the row's scale so they line up at any size.
-            int rank = i < boosts ? 0 : 1 + (i - boosts) / PerLine;
-            float x = i < boosts ? i * (IconSize + Spacing)
-                : (i - boosts) % PerLine * (IconSize + Spacing) - offset / size;
+            int rank = i < firstLine ? 0 : 1 + (i - firstLine) / PerLine;
+            float x = i < firstLine ? i * (IconSize + Spacing)
+                : (i - firstLine) % PerLine * (IconSize + Spacing) - offset / size;
             // y is rank × 44.25 and grows upward in the row's space, so each wrapped line sits
             // above the previous one.
             slot.rect.anchoredPosition = new Vector2(x, rank * LineStep);

@@ -65,8 +65,8 @@ internal static class Infection
                 return false;
         }
 
-        var others = Local(growth);
+        var infection = Local(growth);
         // An infection below 0.6 on the meter is not counted as shown.
-        return others != null && others.infected && others.infectionMeter >= 0.6f;
+        return infection != null && infection.infected && infection.infectionMeter >= 0.6f;
     }
 }

@@ -218,28 +218,28 @@ internal static class Kosher
         if (!Buffs.Has(BuffKind.Equivalence))
             return;
 
-        var others = Infection.Local(__instance);
-        if (others == null || !others.infected)
+        var infection = Infection.Local(__instance);
+        if (infection == null || !infection.infected)
             return;
 
-        slowed = others;
-        infectionBefore = others.infectionMeter;
-        burstBefore = others.burstMeter;
+        slowed = infection;
+        infectionBefore = infection.infectionMeter;
+        burstBefore = infection.burstMeter;
     }
 
     private static void GrowthFinalizer()
     {
-        var others = slowed;
+        var infection = slowed;
         slowed = null;
-        if (others == null)
+        if (infection == null)
             return;
 
         var scale = DebuffScale;
 
         // Only growth is scaled, and a meter that has reached full is left alone.
-        if (others.infectionMeter > infectionBefore && others.infectionMeter < 1f)
-            others.infectionMeter = infectionBefore + (others.infectionMeter - infectionBefore) * scale;
-        if (others.burstMeter > burstBefore && others.burstMeter < 1f)
-            others.burstMeter = burstBefore + (others.burstMeter - burstBefore) * scale;
+        if (infection.infectionMeter > infectionBefore && infection.infectionMeter < 1f)
+            infection.infectionMeter = infectionBefore + (infection.infectionMeter - infectionBefore) * scale;
+        if (infection.burstMeter > burstBefore && infection.burstMeter < 1f)
+            infection.burstMeter = burstBefore + (infection.burstMeter - burstBefore) * scale;
     }
 }

@@ -109,15 +109,15 @@ namespace Drinkable
             dropped = false;
             string[] sections;
 
-            string was;
-            if (RenamedHere.TryGetValue(oldBareSection + "|" + key, out was))
+            string renamedTo;
+            if (RenamedHere.TryGetValue(oldBareSection + "|" + key, out renamedTo))
             {
-                if (was.Length == 0) { dropped = true; return false; }
-                int bar = was.IndexOf('|');
-                if (bar >= 0) { sections = new[] { was.Substring(0, bar) }; key = was.Substring(bar + 1); }
+                if (renamedTo.Length == 0) { dropped = true; return false; }
+                int bar = renamedTo.IndexOf('|');
+                if (bar >= 0) { sections = new[] { renamedTo.Substring(0, bar) }; key = renamedTo.Substring(bar + 1); }
                 else
                 {
-                    key = was;
+                    key = renamedTo;
                     // move a rename to wherever the old section moved to
                     sections = MovedSections.TryGetValue(oldBareSection, out var moved) ? moved : new[] { oldBareSection };
                 }
@@ -190,14 +190,14 @@ namespace Drinkable
             try
             {
                 var stampPath = System.IO.Path.Combine(Paths.ConfigPath, Plugin.GUID + ".defaults");
-                var moved = new HashSet<string>(System.IO.File.Exists(stampPath) ? System.IO.File.ReadAllLines(stampPath) : new string[0]);
+                var appliedBuilds = new HashSet<string>(System.IO.File.Exists(stampPath) ? System.IO.File.ReadAllLines(stampPath) : new string[0]);
                 var done = new HashSet<string>();
 
                 var count = 0;
                 foreach (var (build, section, key, from, to) in NewDefaults)
                 {
                     done.Add(build);
-                    if (moved.Contains(build)) continue;
+                    if (appliedBuilds.Contains(build)) continue;
 
                     foreach (var def in cfg.Keys)
                     {
@@ -213,8 +213,8 @@ namespace Drinkable
                     }
                 }
 
-                moved.UnionWith(done);
-                System.IO.File.WriteAllLines(stampPath, moved);
+                appliedBuilds.UnionWith(done);
+                System.IO.File.WriteAllLines(stampPath, appliedBuilds);
                 if (count > 0)
                 {
                     cfg.Save();
@@ -289,12 +289,12 @@ namespace Drinkable
 
         internal static void Try(Harmony h, Type t, string method, Type host, string prefix, string finalizer, string postfix = null, int prefixPriority = -1, int postfixPriority = -1)
         {
-            HarmonyMethod M(string n, int prio) { if (n == null) return null; return prio < 0 ? new HarmonyMethod(host, n) : new HarmonyMethod(host, n) { priority = prio }; }
+            HarmonyMethod ToHarmonyMethod(string name, int priority) { if (name == null) return null; return priority < 0 ? new HarmonyMethod(host, name) : new HarmonyMethod(host, name) { priority = priority }; }
             try
             {
-                var m = AccessTools.Method(t, method);
-                if (m == null) { Plugin.Log.LogWarning(t.Name + "." + method + " not found: that part of the new drinks is off."); return; }
-                h.Patch(m, prefix: M(prefix, prefixPriority), postfix: M(postfix, postfixPriority), finalizer: M(finalizer, -1));
+                var target = AccessTools.Method(t, method);
+                if (target == null) { Plugin.Log.LogWarning(t.Name + "." + method + " not found: that part of the new drinks is off."); return; }
+                h.Patch(target, prefix: ToHarmonyMethod(prefix, prefixPriority), postfix: ToHarmonyMethod(postfix, postfixPriority), finalizer: ToHarmonyMethod(finalizer, -1));
             }
             catch (Exception e) { Plugin.Log.LogWarning(t.Name + "." + method + ": " + e.Message); }
         }

@@ -174,7 +174,7 @@ public class SodaConfig : SyncedConfig2<SodaConfig>
 
     private const string SodasB2 = "Sodas Buff 2";
     /// <summary>
-    /// Although declared after SodasB2, these entries are bound through More ("Sodas Buff 3").
+    /// Although declared after SodasB2, these entries are bound through SodasB3 ("Sodas Buff 3").
     /// Where a field sits in the class never decides its section; only the constant passed to the
     /// bind call does.
     /// </summary>
@@ -213,9 +213,9 @@ public class SodaConfig : SyncedConfig2<SodaConfig>
     public ConfigEntry<string> BurpKey;
 
     // ------------------------------------------------------------------ Beer
-    private const string More = "Sodas Buff 3";
+    private const string SodasB3 = "Sodas Buff 3";
     /// <summary>
-    /// BeerSection and More both hold "Sodas Buff 3", so the beer entries and the Hush, Rocket,
+    /// BeerSection and SodasB3 both hold "Sodas Buff 3", so the beer entries and the Hush, Rocket,
     /// Lucky and Belch entries share one section.
     /// </summary>
     private const string BeerSection = "Sodas Buff 3";
@@ -325,11 +325,11 @@ public class SodaConfig : SyncedConfig2<SodaConfig>
     /// values outside the range to its ends. It rejects a range whose value type differs from the
     /// entry's type, and a minimum above the maximum, so use RI for int entries.
     /// </summary>
-    private static ConfigDescription R(string d, float a, float b) => new ConfigDescription(d, new AcceptableValueRange<float>(a, b));
+    private static ConfigDescription R(string description, float min, float max) => new ConfigDescription(description, new AcceptableValueRange<float>(min, max));
     /// <summary>
     /// The int counterpart of R, for int entries such as prices and stock counts.
     /// </summary>
-    private static ConfigDescription RI(string d, int a, int b) => new ConfigDescription(d, new AcceptableValueRange<int>(a, b));
+    private static ConfigDescription RI(string description, int min, int max) => new ConfigDescription(description, new AcceptableValueRange<int>(min, max));
 
     // ------------------------------------------------------------------ Soda Machine
     [SyncedEntryField] public SyncedEntry<int> DrinkMachinePrice = null!;
@@ -506,32 +506,32 @@ public class SodaConfig : SyncedConfig2<SodaConfig>
         CompassOffsetX = cfg.Bind(Display, "Compass offset X", 0f, R("Client side only. Move the game's compass right (+) or left (-) while Cheese Sense or Crew Sense is on.", -800f, 800f));
         CompassOffsetY = cfg.Bind(Display, "Compass offset Y", 0f, R("Client side only. Move the game's compass up (+) or down (-) while Cheese Sense or Crew Sense is on.", -500f, 500f));
 
-        // More marks "Sodas Buff 3"; the Hush, Rocket, Lucky and Belch entries all go there.
-        SilentTime = cfg.BindSyncedEntry(More, "Silent time", 150f, R("Hush Soda: seconds of Silent.", 1f, 600f));
+        // SodasB3 marks "Sodas Buff 3"; the Hush, Rocket, Lucky and Belch entries all go there.
+        SilentTime = cfg.BindSyncedEntry(SodasB3, "Silent time", 150f, R("Hush Soda: seconds of Silent.", 1f, 600f));
         // Two separate effects: SilentNoise scales how far monsters hear you, and SilentVolume
         // scales how loud you sound to players.
-        SilentNoise = cfg.BindSyncedEntry(More, "Silent noise range %", 50f,
+        SilentNoise = cfg.BindSyncedEntry(SodasB3, "Silent noise range %", 50f,
             R("Hush Soda: monsters hear your footsteps, landings and dropped items from only this much of the normal distance. (Opening and drinking it never alerts monsters.)", 0f, 100f));
-        SilentVolume = cfg.BindSyncedEntry(More, "Silent volume %", 50f, R("Hush Soda: how loud your footsteps, landings and dropped items sound to players.", 0f, 100f));
-        FizzJumpTime = cfg.BindSyncedEntry(More, "Fizz Jump time", 120f, R("Rocket Fizz: seconds of Fizz Jump (jump once more in mid-air).", 1f, 600f));
+        SilentVolume = cfg.BindSyncedEntry(SodasB3, "Silent volume %", 50f, R("Hush Soda: how loud your footsteps, landings and dropped items sound to players.", 0f, 100f));
+        FizzJumpTime = cfg.BindSyncedEntry(SodasB3, "Fizz Jump time", 120f, R("Rocket Fizz: seconds of Fizz Jump (jump once more in mid-air).", 1f, 600f));
 
-        LuckyTime = cfg.BindSyncedEntry(More, "Lucky time", 150f, R("Lucky Lemonade: seconds of Lucky.", 1f, 600f));
-        LuckyMiss = cfg.BindSyncedEntry(More, "Lucky miss chance", 0.25f, R("Lucky Lemonade: chance (0 to 1) that a hit (not fall damage) misses you completely.", 0f, 1f));
+        LuckyTime = cfg.BindSyncedEntry(SodasB3, "Lucky time", 150f, R("Lucky Lemonade: seconds of Lucky.", 1f, 600f));
+        LuckyMiss = cfg.BindSyncedEntry(SodasB3, "Lucky miss chance", 0.25f, R("Lucky Lemonade: chance (0 to 1) that a hit (not fall damage) misses you completely.", 0f, 1f));
         // Per its description, each kill, grab or lunge gets one roll against this percentage, and
         // a success ends Lucky.
-        LuckySaveChance = cfg.BindSyncedEntry(More, "Lucky save chance %", 100f,
+        LuckySaveChance = cfg.BindSyncedEntry(SodasB3, "Lucky save chance %", 100f,
             R("Lucky Lemonade: chance that something that would kill you doesn't (then Lucky ends). Also gets you out of a Bracken's, Forest Giant's, Masked's or Old Bird's grab (and SnatchinBrackenFORK's drag) the moment it grabs you (a Forest Giant first holds you up for 1-3 s), and an Eyeless Dog's lunge goes right past you. One try per kill, grab or lunge. Not falling into a pit, drowning or being left behind. 0 = never.", 0f, 100f));
-        LuckyGiantStun = cfg.BindSyncedEntry(More, "Lucky Forest Giant stun", 5f,
+        LuckyGiantStun = cfg.BindSyncedEntry(SodasB3, "Lucky Forest Giant stun", 5f,
             R("Lucky Lemonade: when Lucky gets you out of a Forest Giant's grab (after it held you up for 1-3 s), the giant is stunned for this many seconds (it stops eating and stands still), so you can run. 0 = not stunned.", 0f, 30f));
 
         // BurpTime is the window for using the Burps count; BurpCooldown can be 0, which allows
         // burps back to back.
-        BurpTime = cfg.BindSyncedEntry(More, "Big Burp time", 150f, R("Belch Cola: seconds you have to use your burps.", 1f, 600f));
-        Burps = cfg.BindSyncedEntry(More, "Burps", 3, RI("Belch Cola: how many burps you get.", 1, 20));
-        BurpCooldown = cfg.BindSyncedEntry(More, "Burp cooldown", 4f, R("Belch Cola: seconds between burps.", 0f, 60f));
-        BurpRange = cfg.BindSyncedEntry(More, "Burp range", 10f, R("Belch Cola: Hoarding Bugs and Spore Lizards within this many meters react to a burp.", 1f, 40f));
-        BurpScare = cfg.BindSyncedEntry(More, "Burp scare time", 10f, R("Belch Cola: seconds Hoarding Bugs leave you alone and Spore Lizards keep away after a burp.", 1f, 60f));
-        // Bound in Display, not More, because it is a per-player key. The default path is
+        BurpTime = cfg.BindSyncedEntry(SodasB3, "Big Burp time", 150f, R("Belch Cola: seconds you have to use your burps.", 1f, 600f));
+        Burps = cfg.BindSyncedEntry(SodasB3, "Burps", 3, RI("Belch Cola: how many burps you get.", 1, 20));
+        BurpCooldown = cfg.BindSyncedEntry(SodasB3, "Burp cooldown", 4f, R("Belch Cola: seconds between burps.", 0f, 60f));
+        BurpRange = cfg.BindSyncedEntry(SodasB3, "Burp range", 10f, R("Belch Cola: Hoarding Bugs and Spore Lizards within this many meters react to a burp.", 1f, 40f));
+        BurpScare = cfg.BindSyncedEntry(SodasB3, "Burp scare time", 10f, R("Belch Cola: seconds Hoarding Bugs leave you alone and Spore Lizards keep away after a burp.", 1f, 60f));
+        // Bound in Display, not SodasB3, because it is a per-player key. The default path is
         // "<Keyboard>/r".
         BurpKey = cfg.Bind(Display, "Burp key", "<Keyboard>/r",
             "Client side only. The key for Belch Cola's burps (Unity input path, e.g. <Keyboard>/r, <Mouse>/middleButton, <Mouse>/backButton = mouse button 4, <Mouse>/forwardButton = mouse button 5). Takes effect after a restart.");

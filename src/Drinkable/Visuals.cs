@@ -89,14 +89,14 @@ internal static class StatusRow
         {
             foreach (Buff b in Buffs.All)
             {
-                bool buff = !Buffs.IsDebuff(b.kind);
+                bool isBuff = !Buffs.IsDebuff(b.kind);
                 Color tint = BuffInfo.Color(b.kind);
                 // Buffs get a stronger background than debuffs, 0.5 against 0.22 alpha. An ending
                 // effect dims its icon to 0.55 alpha, and debuff icons are white.
-                Color bg = new Color(tint.r, tint.g, tint.b, buff ? 0.5f : 0.22f);
-                float k = BuffInfo.Ending(b) ? 0.55f : 1f;
-                Color icon = buff ? new Color(tint.r, tint.g, tint.b, k) : new Color(1f, 1f, 1f, k);
-                show($"Drinkable.{b.kind}", BuffInfo.Icon(b), buff, bg, BuffInfo.Value(b), icon,
+                Color bg = new Color(tint.r, tint.g, tint.b, isBuff ? 0.5f : 0.22f);
+                float iconAlpha = BuffInfo.Ending(b) ? 0.55f : 1f;
+                Color icon = isBuff ? new Color(tint.r, tint.g, tint.b, iconAlpha) : new Color(1f, 1f, 1f, iconAlpha);
+                show($"Drinkable.{b.kind}", BuffInfo.Icon(b), isBuff, bg, BuffInfo.Value(b), icon,
                     BuffInfo.Title(b), BuffInfo.Description(b.kind));
             }
             // Hides the own grid so the icons are not shown twice.
