@@ -556,7 +556,7 @@ internal sealed class MachineNet
         // The field order must match the reads in OnPress.
         ulong id = m.Id; w.WriteValueSafe(in id);
         w.WriteValueSafe(in button);
-        int rb = (int)res; w.WriteValueSafe(in rb);
+        int resultCode = (int)res; w.WriteValueSafe(in resultCode);
         w.WriteValueSafe(in player);
         w.WriteValueSafe(in price);
         NM.CustomMessagingManager.SendNamedMessageToAll(PressMsg, w, NetworkDelivery.Reliable);

@@ -222,8 +222,8 @@ namespace DrinkableSoda
             {
                 ulong id = m.Id; w.WriteValueSafe(in id);
                 int player = (int)p.playerClientId; w.WriteValueSafe(in player);
-                int b = button; w.WriteValueSafe(in b);
-                bool e = expectFree; w.WriteValueSafe(in e);
+                w.WriteValueSafe(in button);
+                w.WriteValueSafe(in expectFree);
                 nm.CustomMessagingManager.SendNamedMessage(UseMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
@@ -477,16 +477,16 @@ namespace DrinkableSoda
                 // than rerolled. Only countable for the same day's claims -- a mismatch reads as fresh.
                 if (!string.IsNullOrEmpty(file) && ES3.KeyExists(StockKey, file))
                 {
-                    string[] sp = ES3.Load<string>(StockKey, file, "").Split('|');
-                    if (sp.Length == 2 && int.TryParse(sp[0], out int d))
+                    string[] stockParts = ES3.Load<string>(StockKey, file, "").Split('|');
+                    if (stockParts.Length == 2 && int.TryParse(stockParts[0], out int savedDay))
                     {
-                        string[] counts = sp[1].Split(',');
+                        string[] counts = stockParts[1].Split(',');
                         for (int i = 0; i < stock.Length && i < counts.Length; i++)
                         {
                             int.TryParse(counts[i], out stock[i]);
                         }
 
-                        stockDay = d;
+                        stockDay = savedDay;
                     }
                 }
             }
@@ -575,10 +575,10 @@ namespace DrinkableSoda
             using (FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp))
             {
                 ulong id = m.Id; w.WriteValueSafe(in id);
-                int b = button; w.WriteValueSafe(in b);
-                int res_ = (int)res; w.WriteValueSafe(in res_);
-                int who = player; w.WriteValueSafe(in who);
-                int p = price; w.WriteValueSafe(in p);
+                w.WriteValueSafe(in button);
+                int resultCode = (int)res; w.WriteValueSafe(in resultCode);
+                w.WriteValueSafe(in player);
+                w.WriteValueSafe(in price);
                 NM.CustomMessagingManager.SendNamedMessageToAll(PressMsg, w, NetworkDelivery.Reliable);
             }
         }
@@ -589,7 +589,7 @@ namespace DrinkableSoda
             using (FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp))
             {
                 ulong id = m.Id; w.WriteValueSafe(in id);
-                ulong item = itemId; w.WriteValueSafe(in item);
+                w.WriteValueSafe(in itemId);
                 NM.CustomMessagingManager.SendNamedMessageToAll(ItemMsg, w, NetworkDelivery.ReliableSequenced);
             }
         }
@@ -606,12 +606,11 @@ namespace DrinkableSoda
                 w.WriteValueSafe(in v);
             }
 
-            int sn = stock.Length;
-            w.WriteValueSafe(in sn);
+            int stockCount = stock.Length;
+            w.WriteValueSafe(in stockCount);
             foreach (int s in stock)
             {
-                int left = s;
-                w.WriteValueSafe(in left);
+                w.WriteValueSafe(in s);
             }
         }
 
@@ -739,9 +738,9 @@ namespace DrinkableSoda
         {
             for (float t = 0f; t < 5f; t += Time.deltaTime)
             {
-                if (NM != null && NM.SpawnManager != null && NM.SpawnManager.SpawnedObjects.TryGetValue(itemId, out NetworkObject no) && no != null)
+                if (NM != null && NM.SpawnManager != null && NM.SpawnManager.SpawnedObjects.TryGetValue(itemId, out NetworkObject netObject) && netObject != null)
                 {
-                    GrabbableObject item = no.GetComponent<GrabbableObject>();
+                    GrabbableObject item = netObject.GetComponent<GrabbableObject>();
                     if (item != null)
                     {
                         item.isInElevator = true;
@@ -771,9 +770,9 @@ namespace DrinkableSoda
                 }
 
                 // The batch rides along with the claims.
-                r.ReadValueSafe(out int sn);
-                int[] batch = new int[sn];
-                for (int i = 0; i < sn; i++)
+                r.ReadValueSafe(out int stockCount);
+                int[] batch = new int[stockCount];
+                for (int i = 0; i < stockCount; i++)
                 {
                     r.ReadValueSafe(out batch[i]);
                 }
@@ -790,7 +789,7 @@ namespace DrinkableSoda
                     claims[kv.Key] = kv.Value;
                 }
 
-                for (int i = 0; i < stock.Length && i < sn; i++)
+                for (int i = 0; i < stock.Length && i < stockCount; i++)
                 {
                     stock[i] = batch[i];
                 }
@@ -808,7 +807,7 @@ namespace DrinkableSoda
         private static int stockDay = -2;
 
         // Drinks left in the batch, per button -- the rare ones included.
-        private static readonly int[] stock = new int[10];
+        private static readonly int[] stock = new int[SodaMachine.ButtonCount];
 
         internal enum Result { Free, Bought, NoMoney, NoFree, SoldOut, NotSold, OutOfStock }
         private static readonly DrinkId[] ButtonOrder = { DrinkId.RedSoda, DrinkId.Web, DrinkId.Alt, DrinkId.Jim, DrinkId.Sakura, DrinkId.Vanilla, DrinkId.Cheese, DrinkId.Morv, DrinkId.Harvest, DrinkId.Generic };

@@ -28,7 +28,7 @@ namespace DrinkableSoda
             if (!nm.IsServer)
             {
                 using var w = new FastBufferWriter(4, Allocator.Temp);
-                cmm.SendNamedMessage(SyncMsg, 0ul, w, NetworkDelivery.Reliable);
+                cmm.SendNamedMessage(SyncMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
 
@@ -45,7 +45,7 @@ namespace DrinkableSoda
             if (nm.IsServer)
                 nm.CustomMessagingManager.SendNamedMessageToAll(DrinkMsg, w, NetworkDelivery.Reliable);
             else
-                nm.CustomMessagingManager.SendNamedMessage(DrinkMsg, 0ul, w, NetworkDelivery.Reliable);
+                nm.CustomMessagingManager.SendNamedMessage(DrinkMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
         }
 
         private static void OnDrink(ulong sender, FastBufferReader r)
@@ -89,7 +89,7 @@ namespace DrinkableSoda
             if (nm.IsServer)
                 nm.CustomMessagingManager.SendNamedMessageToAll(StateMsg, w, NetworkDelivery.Reliable);
             else
-                nm.CustomMessagingManager.SendNamedMessage(StateMsg, 0ul, w, NetworkDelivery.Reliable);
+                nm.CustomMessagingManager.SendNamedMessage(StateMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
         }
 
         private static void OnState(ulong sender, FastBufferReader r)

@@ -15,8 +15,8 @@ internal static class Shop
         public DrinkDef def;
         public Item item;
         public TerminalKeyword keyword;
-        public TerminalNode node1;
-        public TerminalNode node2;
+        public TerminalNode confirmNode;
+        public TerminalNode orderNode;
         public CompatibleNoun noun;
     }
 
@@ -84,32 +84,32 @@ internal static class Shop
             entry.noun = buyKeyword.compatibleNouns.FirstOrDefault(n => n.noun == entry.keyword);
             if (entry.noun != null)
             {
-                entry.node1 = entry.noun.result;                       // confirmation node
-                entry.node2 = entry.node1.terminalOptions[0].result;   // shipment node
+                entry.confirmNode = entry.noun.result;                       // confirmation node
+                entry.orderNode = entry.confirmNode.terminalOptions[0].result;   // shipment node
             }
             else
             {
-                entry.node2 = ScriptableObject.CreateInstance<TerminalNode>();
-                entry.node2.name = "DrinkableSoda_" + word + "_2";
-                entry.node2.displayText = "Ordered [variableAmount] " + def.itemName +
+                entry.orderNode = ScriptableObject.CreateInstance<TerminalNode>();
+                entry.orderNode.name = "DrinkableSoda_" + word + "_2";
+                entry.orderNode.displayText = "Ordered [variableAmount] " + def.itemName +
                     ". Your new balance is [playerCredits].\n\n" +
                     "Our contractors enjoy fast, free shipping while on the job! Any purchased items will arrive hourly at your approximate location.\n\n";
-                entry.node2.clearPreviousText = true; entry.node2.maxCharactersToType = 15;
+                entry.orderNode.clearPreviousText = true; entry.orderNode.maxCharactersToType = 15;
 
-                entry.node1 = ScriptableObject.CreateInstance<TerminalNode>();
-                entry.node1.name = "DrinkableSoda_" + word + "_1";
-                entry.node1.displayText = "You have requested to order " + def.itemName +
+                entry.confirmNode = ScriptableObject.CreateInstance<TerminalNode>();
+                entry.confirmNode.name = "DrinkableSoda_" + word + "_1";
+                entry.confirmNode.displayText = "You have requested to order " + def.itemName +
                     ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\n" +
                     "Please CONFIRM or DENY.\n\n";
-                entry.node1.clearPreviousText = true; entry.node1.maxCharactersToType = 35;
-                entry.node1.isConfirmationNode = true;
-                entry.node1.overrideOptions = true;
-                entry.node1.terminalOptions = new[] { new CompatibleNoun(confirm, entry.node2), new CompatibleNoun(deny, returnNode) };
-                entry.noun = new CompatibleNoun(entry.keyword, entry.node1);
+                entry.confirmNode.clearPreviousText = true; entry.confirmNode.maxCharactersToType = 35;
+                entry.confirmNode.isConfirmationNode = true;
+                entry.confirmNode.overrideOptions = true;
+                entry.confirmNode.terminalOptions = new[] { new CompatibleNoun(confirm, entry.orderNode), new CompatibleNoun(deny, returnNode) };
+                entry.noun = new CompatibleNoun(entry.keyword, entry.confirmNode);
             }
 
-            entry.node1.buyItemIndex = idx; entry.node2.buyItemIndex = idx;
-            entry.node2.isConfirmationNode = false; entry.node2.playSyncedClip = 0;
+            entry.confirmNode.buyItemIndex = idx; entry.orderNode.buyItemIndex = idx;
+            entry.orderNode.isConfirmationNode = false; entry.orderNode.playSyncedClip = 0;
             entries.Add(entry);
         }
 
@@ -131,7 +131,7 @@ internal static class Shop
         {
             int p = Mathf.Max(1, e.def.price());
             e.item.creditsWorth = p;
-            e.node1.itemCost = p; e.node2.itemCost = p;
+            e.confirmNode.itemCost = p; e.orderNode.itemCost = p;
             bool listed = nouns.Contains(e.noun);
             if (Sold(e) && !listed) nouns.Add(e.noun);
             else if (!Sold(e) && listed) nouns.Remove(e.noun);

@@ -74,8 +74,8 @@ public class SodaConfig : SyncedConfig2<SodaConfig>
 
     public static SodaConfig Instance { get; private set; }
 
-    private static ConfigDescription R(string d, float a, float b) => new(d, new AcceptableValueRange<float>(a, b));
-    private static ConfigDescription RI(string d, int a, int b) => new(d, new AcceptableValueRange<int>(a, b));
+    private static ConfigDescription R(string description, float min, float max) => new(description, new AcceptableValueRange<float>(min, max));
+    private static ConfigDescription RI(string description, int min, int max) => new(description, new AcceptableValueRange<int>(min, max));
 
     public SodaConfig(ConfigFile cfg) : base("ExampleDev.DrinkableSoda")
     {

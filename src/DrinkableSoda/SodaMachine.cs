@@ -302,7 +302,7 @@ namespace DrinkableSoda
         }
 
         int litButton = -1;
-        readonly Material[] lampShown = new Material[10];
+        readonly Material[] lampShown = new Material[ButtonCount];
 
         /// <summary>
         /// The little lamps of the display sections: off, lit for a moment
@@ -464,8 +464,7 @@ namespace DrinkableSoda
                             break;
                     }
                     
-                    string why2 = why;
-                    HUDManager.Instance?.DisplayTip("Soda Machine", why2, true, false, "LC_Tip1");
+                    HUDManager.Instance?.DisplayTip("Soda Machine", why, true, false, "LC_Tip1");
                     nextTips = 0f;
                 }
             }
@@ -615,15 +614,15 @@ namespace DrinkableSoda
                 Vector3 pos = dispensePoint != null
                     ? dispensePoint.position
                     : transform.position + transform.forward + Vector3.up * 0.4f;
-                var obj = Object.Instantiate(item.spawnPrefab, pos, Quaternion.identity, start.elevatorTransform)
+                var grab = Object.Instantiate(item.spawnPrefab, pos, Quaternion.identity, start.elevatorTransform)
                     .GetComponent<GrabbableObject>();
                 // No fall, no scrap value.
-                obj.fallTime = 0f;
-                obj.scrapValue = 0;
-                obj.isInElevator = true;
-                obj.isInShipRoom = true;
-                obj.NetworkObject.Spawn();
-                MachineNet.SendDispensed(this, obj.NetworkObjectId);
+                grab.fallTime = 0f;
+                grab.scrapValue = 0;
+                grab.isInElevator = true;
+                grab.isInShipRoom = true;
+                grab.NetworkObject.Spawn();
+                MachineNet.SendDispensed(this, grab.NetworkObjectId);
             }
             catch (System.Exception e)
             {
@@ -650,9 +649,9 @@ namespace DrinkableSoda
             if (MachinePlacement.TryFind(this, out var pos, out var facing))
             {
                 var euler = new Vector3(0f, facing, 0f);
-                var beh = ShipBuildModeManager.Instance;
-                if (beh != null)
-                    beh.PlaceShipObjectClientRpc(pos, euler, netObj, -1);
+                var build = ShipBuildModeManager.Instance;
+                if (build != null)
+                    build.PlaceShipObjectClientRpc(pos, euler, netObj, -1);
 
                 MachineNet.MarkAutoPlaced();
                 Plugin.Log.LogInfo($"Soda Machine placed at {pos} (facing {facing:0}).");

@@ -56,8 +56,8 @@ static class StatusRow
                 // Panel in the buff's colour, fainter for debuffs
                 var bg = new Color(c.r, c.g, c.b, good ? 0.5f : 0.22f);
                 // The icon fades in the last five seconds; debuff icons stay white
-                var shadow = buff.Left <= 5f ? 0.55f : 1f;
-                var tint = good ? new Color(c.r, c.g, c.b, shadow) : new Color(1f, 1f, 1f, shadow);
+                var iconAlpha = buff.Left <= 5f ? 0.55f : 1f;
+                var tint = good ? new Color(c.r, c.g, c.b, iconAlpha) : new Color(1f, 1f, 1f, iconAlpha);
                 show($"DrinkableSoda.{buff.kind}", Assets.Icon(buff.kind.ToString()), good, bg,
                     Visuals.FormatTime(buff.Left), tint, BuffInfo.Title(buff.kind), BuffInfo.Description(buff.kind));
             }

@@ -42,9 +42,9 @@ internal static class StoreSections
             if (consumables.Contains(it.itemName) || hidden.Contains(it.itemName)) continue;
             foreach (var g in it.spawnPrefab.GetComponents<GrabbableObject>())
             {
-                var tn = g.GetType().Name;
-                if (tn == "TetraChemicalItem" || (C.MedicalInConsumables.Value &&
-                        (tn == "BandagesScript" || tn == "MedicalKitScript")) || IsMedical(it))
+                var typeName = g.GetType().Name;
+                if (typeName == "TetraChemicalItem" || (C.MedicalInConsumables.Value &&
+                        (typeName == "BandagesScript" || typeName == "MedicalKitScript")) || IsMedical(it))
                 {
                     consumables.Add(it.itemName);
                     break;

@@ -25,8 +25,8 @@ static class ToolPatches
         {
             if (!Chainloader.PluginInfos.TryGetValue("com.potatoepet.AdvancedCompany", out var info) ||
                 info.Instance == null) return;
-            var scan = info.Instance.GetType().Assembly.GetType("AdvancedCompany.Patches.RoundManager");
-            var original = scan != null ? AccessTools.Method(scan, "ProtectLoot") : null;
+            var rm = info.Instance.GetType().Assembly.GetType("AdvancedCompany.Patches.RoundManager");
+            var original = rm != null ? AccessTools.Method(rm, "ProtectLoot") : null;
             if (original == null) return;
             harmony.Patch(original, transpiler: new HarmonyMethod(typeof(ToolPatches), nameof(Transpiler)));
             Plugin.Log.LogInfo("AdvancedCompany found: bought drinks are kept when everyone dies (with its Save Loot perk too).");
